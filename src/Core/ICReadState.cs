@@ -1,0 +1,27 @@
+namespace Mirorel.KC501.Studio.Core
+{
+	/// <summary>
+	/// Progress payload handed to SwitchState; Progresss is 0 on failure and 100 after a successful
+	/// copy.
+	/// </summary>
+	public class ICReadState
+	{
+		public StateBuffer Data
+		{
+			get;
+			set;
+		}
+
+		public int Progresss
+		{
+			get;
+			set;
+		}
+
+		public ICProcessParameter Parameter
+		{
+			get;
+			set;
+		}
+	}
+}
