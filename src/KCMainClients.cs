@@ -1,19 +1,15 @@
 using System;
 using System.Windows.Forms;
 using System.IO.Ports;
-using Mirorel.Log;
 using Mirorel.Enterprise;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using WeifenLuo.WinFormsUI.Docking;
-using Be.Windows.Forms;
 using Mirorel.File;
 using Mirorel.KC501.Studio.IO;
 using Mirorel.KC501.Studio.Configs;
 using Mirorel.KC501.Studio.Core;
-using Mirorel.KC501.Studio.Scripts;
 using Mirorel.KC501.Studio.Protocols;
-using Mirorel.KC501.Studio.ProgramResource;
 using Mirorel.KC501.Studio.UI;
 
 namespace Mirorel.KC501.Studio

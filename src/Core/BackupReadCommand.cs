@@ -1,5 +1,4 @@
 using System;
-using Mirorel.Enterprise.Collections;
 
 namespace Mirorel.KC501.Studio.Core
 {

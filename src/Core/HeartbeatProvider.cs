@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Mirorel.Log;
 
 namespace Mirorel.KC501.Studio.Core
 {

@@ -98,7 +98,7 @@ namespace Mirorel.KC501.Studio.Core
                     state.Progresss = 100;
                     // The intermediate READING state is signalled before END runs, so observers
                     // see data before completion.
-                    this.SwitchState(StateMachine<ICProcessParameter>.STATE_READING, null, state);
+                    this.SwitchState(STATE_READING, null, state);
 
                     // 执行结束函数
                     this.ExecuteEndFunction(message);

@@ -3,7 +3,6 @@ using System.Linq;
 using Mirorel.Enterprise;
 using Mirorel.Enterprise.Localization;
 using Mirorel.KC501.Studio.Script;
-using Mirorel.RPC;
 
 namespace Mirorel.KC501.Studio.Core
 {

@@ -263,7 +263,7 @@ namespace Mirorel.KC501.Studio.Core
                     int version = byte.Parse(vers[0]) << 8;
                     version |= byte.Parse(vers[1]);
                 
-                    byte[] data = File.ReadAllBytes(path);
+                    byte[] data = System.IO.File.ReadAllBytes(path);
                     PostOTAStateChanged(new OTAState(Context.FetchDeviceProxy().Device.Model,fwtype,0.0,null));
                     // The FPGA download gets 180000 ms. The other firmware types get 10000 ms.
                     Context.FetchDeviceProxy().Download(fwtype, data, (fwtype==1? 180000 : 10000),version);      
@@ -324,7 +324,7 @@ namespace Mirorel.KC501.Studio.Core
                 string deviceCachePath = Path.Combine($"{Localizer.GetExePath()}", @"devcache", device.Model.ToString());
                 if (!Directory.Exists(deviceCachePath))
                     Directory.CreateDirectory(deviceCachePath);
-                File.WriteAllText(Path.Combine(deviceCachePath, device.DeviceID) ,HelperRoutines.SerializeToJSONEx(device, true, false));                
+                System.IO.File.WriteAllText(Path.Combine(deviceCachePath, device.DeviceID) ,HelperRoutines.SerializeToJSONEx(device, true, false));                
             }
             catch { }
         }

@@ -35,6 +35,10 @@ namespace Mirorel.KC501.Studio.Core
 
         public const int STATE_INVALID = int.MinValue;
         public const int STATE_INITIALIZED = 0;        
+        // A started machine waits for its input in STATE_INITIALIZED; the machines name it
+        // STATE_IDLE or STATE_INITIAL.
+        public const int STATE_IDLE = STATE_INITIALIZED;
+        public const int STATE_INITIAL = STATE_INITIALIZED;
         public const int STATE_END = int.MaxValue;
         public const int STATE_USER_BASE = 1;
         public int CurrentState { get; protected set; }
@@ -71,12 +75,12 @@ namespace Mirorel.KC501.Studio.Core
                 SwitchState(STATE_END, ex,null);
             }
         }
-        protected void SwitchState(int to, Exception ex, object userState)
+        protected void SwitchState(int to, Exception ex = null, object state = null)
         {
             int last = CurrentState;
             CurrentState = to;
             // The current message goes into UserState and the caller's object into UserState1.
-            PostStateChangedEvent(new StateChangedEventArgs(last, CurrentState, CurrentMessage, userState, ex));
+            PostStateChangedEvent(new StateChangedEventArgs(last, CurrentState, CurrentMessage, state, ex));
         }
 
     }                

@@ -124,6 +124,11 @@ namespace Mirorel.KC501.Studio.Protocols
 
                     ComPort.DataReceived -= ComPort_DataReceived;
                     ComPort.DataReceived += ComPort_DataReceived;
+                    // Mono never raises DataReceived, so there the port is read from a loop.
+                    if (Type.GetType("Mono.Runtime") != null)
+                    {
+                        new System.Threading.Thread(ReadLoop) { IsBackground = true }.Start();
+                    }
                     
                     PostConnectEvent();
                     comOpened = true;
@@ -205,6 +210,31 @@ namespace Mirorel.KC501.Studio.Protocols
             {
                 buffer.Available = 0;
                 buffer.Index = 0;
+            }
+        }
+
+        /// <summary>
+        /// Hands waiting bytes to ComPort_DataReceived while the port is open; a port that can no
+        /// longer be read, such as a lost device, is closed.
+        /// </summary>
+        private void ReadLoop()
+        {
+            while (ComPort.IsOpen)
+            {
+                try
+                {
+                    if (ComPort.BytesToRead == 0)
+                    {
+                        System.Threading.Thread.Sleep(10);
+                        continue;
+                    }
+                }
+                catch
+                {
+                    Close();
+                    return;
+                }
+                ComPort_DataReceived(ComPort, null);
             }
         }
 

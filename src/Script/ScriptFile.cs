@@ -241,7 +241,7 @@ namespace Mirorel.KC501.Studio.Script
         /// <param name="path">要解释脚本路径</param>
         private void Parse(string path)
         {
-            if (!File.Exists(path))
+            if (!System.IO.File.Exists(path))
                 return;
 
             using (FileStream fsbin = new FileStream(path, FileMode.Open, FileAccess.Read))
