@@ -31,7 +31,14 @@ namespace Mirorel.KC501.Studio
 
         internal void SendRequest(bool waitResponse, int timeout)
         {
-            
+            if (waitResponse)
+            {
+                BeginSendRequest(timeout);
+            }
+            else
+            {
+                SendRequestSync();
+            }
         }
 
         private Thread t;

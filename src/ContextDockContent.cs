@@ -27,6 +27,12 @@ namespace Mirorel.KC501.Studio
             }
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            this.Context = null;
+            base.Dispose(disposing);
+        }
+
         protected virtual void AfterCultureChanged()
         {
         }

@@ -62,9 +62,9 @@ namespace Mirorel.KC501.Studio.Core
                 }
             }
 
-            // With a null Parameters array, any remaining {n} placeholder makes string.Format
-            // throw.
-            return string.Format(Text,Parameters);
+            // Text without parameters is formatted with none; a {n} placeholder left without its
+            // parameter makes string.Format throw.
+            return string.Format(Text,Parameters ?? new string[0]);
         }
 
         /// <summary>

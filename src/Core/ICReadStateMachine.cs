@@ -123,10 +123,11 @@ namespace Mirorel.KC501.Studio.Core
                         this.currentProgress = (int)((double)startIndex / (double)message.Count * 100);
                         state.Progresss = this.currentProgress;
                         SwitchState(STATE_READING, state: state);
-                        // Only the last block reaches Count, and it moves the machine to the end
-                        // state with progress pinned at 100.
+                        // Only the last block reaches Count: END runs for ECU chips, and the machine
+                        // moves to the end state with progress pinned at 100.
                         if (startIndex >= message.Count)
                         {
+                            ExecuteEndFunction(message);
                             state.Progresss = 100;
                             SwitchState(StateMachine<ICProcessParameter>.STATE_END, state: state);
                         }

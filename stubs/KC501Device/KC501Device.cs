@@ -302,7 +302,12 @@ namespace KC501DeviceStandIn
             byte command = data[7];
             int count = (int)ReadBigEndian(data, 8, 4);
             int address = (int)ReadBigEndian(data, 12, 4);
-            if (command == 1 && count == 0)
+            if ((command == 1 || command == 2) && address + Math.Max(count, data.Length - 18) > ChipMemorySize)
+            {
+                Log(string.Format("E:0x{0:X4} is outside the chip", address));
+                Answer(requestNo, 1);
+            }
+            else if (command == 1 && count == 0)
             {
                 Log("I:read id");
                 Answer(requestNo, BigEndian(ChipId, 4));
