@@ -859,6 +859,8 @@ namespace Mirorel.KC501.Studio.Core
             if (willState != RequestState.Reply)
             {
                 machine = machines.CreateAndInitMachine(mid);
+                // The state is set before sending, so a fast reply finds its handler.
+                machine.State = willState;
             }
 
             // If the send fails, the registered machine is not removed, and a later request
@@ -872,8 +874,6 @@ namespace Mirorel.KC501.Studio.Core
                 }
                 if (willState != RequestState.Reply)
                 {
-                    machine.State = willState;
-                    machine.Syncroot.Reset();
                     machine.MessageNo = mid;
                     // Returns the Result filled by the reply handler; on timeout any partial
                     // result is discarded and null is returned.
