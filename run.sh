@@ -11,6 +11,6 @@ cp stubs/KC501Device/bin/Debug/net48/KC501Device.exe "$out/"
 cd "$out"
 mono KC501Device.exe "$@" &
 device=$!
-trap 'kill $device' EXIT
+trap 'kill $device; rm -f COM3' EXIT
 sleep 1
 LD_PRELOAD="$OLDPWD/stubs/ptyshim/libptyshim.so" MONO_IOMAP=all mono KC501Studio.exe

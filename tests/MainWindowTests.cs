@@ -11,29 +11,52 @@ namespace KC501Studio.Tests
 {
     public class MainWindowTests
     {
+        private static Thread uiThread;
+
         /// <summary>
-        /// Runs the main window on its own UI thread, calls the test once it is shown, then closes it
-        /// and forgets its windows.
+        /// Starts the main window on its own UI thread and returns it once it is shown.
         /// </summary>
-        private static void WithMainWindow(Action<frmMain> test)
+        internal static frmMain Open()
         {
-            Exception error = null;
-            var thread = new Thread(() =>
+            frmMain form = null;
+            var shown = new ManualResetEvent(false);
+            uiThread = new Thread(() =>
             {
-                var form = new frmMain();
-                form.Shown += (s, e) => form.BeginInvoke(new Action(() =>
-                {
-                    try { test(form); } catch (Exception ex) { error = ex; }
-                    form.Close();
-                }));
+                form = new frmMain();
+                form.Shown += (s, e) => shown.Set();
                 Application.Run(form);
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
+            uiThread.SetApartmentState(ApartmentState.STA);
+            uiThread.Start();
+            Assert.True(shown.WaitOne(20000));
+            return form;
+        }
+
+        /// <summary>
+        /// Closes the main window and forgets its windows.
+        /// </summary>
+        internal static void Close(frmMain form)
+        {
+            form.Invoke(new Action(form.Close));
+            uiThread.Join();
+            // The closed monitor's scan loop ends within its one-second sleep; reopened before
+            // that, it would keep scanning beside the new loop.
+            Thread.Sleep(1500);
             AppContext.Default.RemoveContent(AppContext.ID_DEBUG_WIN, false);
             AppContext.Default.RemoveContent(AppContext.ID_KEYWIZARD_WIN, false);
-            if (error != null) throw error;
+        }
+
+        private static void WithMainWindow(Action<frmMain> test)
+        {
+            var form = Open();
+            try
+            {
+                form.Invoke(new Action(() => test(form)));
+            }
+            finally
+            {
+                Close(form);
+            }
         }
 
         [Fact]

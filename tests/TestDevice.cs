@@ -31,6 +31,7 @@ namespace KC501Studio.Tests
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             AppContext.Default.Culture = "en-US";
             Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-US");
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => { if (Device != null) Device.Dispose(); };
             AppContext.Default.OnCommand += (s, e) =>
             {
                 lock (Events) Events.Add(e);
@@ -49,6 +50,18 @@ namespace KC501Studio.Tests
             AppContext.Default.ConnectionMonitor.Open();
             Assert.True(WaitUntil(() => connected, 20000), "the stand-in did not connect");
             return AppContext.Default.FetchDeviceProxy();
+        }
+
+        /// <summary>
+        /// Stops the stand-in and connects a new one, so the context raises its connect events again.
+        /// </summary>
+        public static DeviceProxy Reconnect()
+        {
+            Connect();
+            lock (Events) Events.Clear();
+            Stop();
+            Assert.NotNull(WaitForEvent(AppContext.EVENT_DEVICE_DISCONNECTED));
+            return Connect();
         }
 
         public static void Stop()
