@@ -89,6 +89,9 @@ namespace Mirorel.KC501.Studio
             }
             this.BeginInvoke(new Action(() =>
             {
+                // The sending thread's culture comes along with BeginInvoke; texts follow the
+                // chosen one.
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(Context.Culture);
                 var proxy = Context.FetchDeviceProxy();
                 switch (args.CommandName)
                 {
