@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Threading;
 using System.Windows.Forms;
 using Mirorel.KC501.Studio;
@@ -87,6 +88,34 @@ namespace KC501Studio.Tests
                 languages[0].PerformClick();
                 Assert.Equal("Key wizard", wizard.Controls[0].Text);
             });
+        }
+
+        [Fact]
+        public void DeviceRequestsAreLoggedAndAnsweredFromAnInputBox()
+        {
+            var proxy = TestDevice.Connect();
+            var form = Open();
+            try
+            {
+                TestDevice.Device.KeyMemory[0x50] = 0x3C;
+                var call = Task.Run(() => proxy.RPCFunc(1, 12, new byte[] { 0 }, 1, 10000));
+                Form box = null;
+                Func<Form> findBox = () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+                Assert.True(TestDevice.WaitUntil(() => (box = (Form)form.Invoke(findBox)) != null, 5000));
+                form.Invoke(new Action(() =>
+                {
+                    Assert.Contains(box.Controls.Cast<Control>(), c => c.Text == "Input the key address");
+                    box.Controls.OfType<TextBox>().Single().Text = "P";
+                    ((IButtonControl)box.AcceptButton).PerformClick();
+                }));
+                Assert.Equal(0x3C, call.Result.Buffer[0]);
+                var log = (frmDebug)AppContext.Default.GetContent(AppContext.ID_DEBUG_WIN);
+                Assert.True(TestDevice.WaitUntil(() => ((string)form.Invoke(new Func<string>(() => log.LogText))).Contains("] key 0 bytes at 0x50"), 5000));
+            }
+            finally
+            {
+                Close(form);
+            }
         }
     }
 }
