@@ -71,6 +71,10 @@ namespace KC501Studio.Tests
                 Assert.True(log.Visible && wizard.Visible);
                 Assert.Equal(WeifenLuo.WinFormsUI.Docking.DockState.DockRight, log.DockState);
                 Assert.True(AppContext.Default.ConnectionMonitor.IsOpened);
+                frmMain.ShowWait("Please wait...");
+                Assert.Contains(form.OwnedForms, f => f.Visible && f.Controls[0].Text == "Please wait...");
+                frmMain.CloseWait();
+                Assert.Empty(form.OwnedForms);
             });
             Assert.False(AppContext.Default.ConnectionMonitor.IsOpened);
         }
