@@ -63,6 +63,7 @@ namespace KC501Studio.Tests
             box.Text = "A1B2";
             manager.WriteFromTextBox("wr_3", Function, new byte[] { 0x30 });
             Assert.EndsWith("] 00", LastLogLine());
+            Assert.Equal(new byte[] { 0xA1, 0xB2 }, TestDevice.Device.KeyMemory.Skip(0x30).Take(2));
 
             int calls = TestDevice.Device.LogLines.Count;
             box.Text = "A1B";

@@ -124,9 +124,12 @@ namespace Mirorel.KC501.Studio.KeyForms
 				frmMain.ShowWait(l.Text("WaitMessage"));
 			});
 
-			byte[] pbuf = new byte[1 + param.Length];
-			pbuf[0] = (byte)param.Length;
+			// The box's bytes follow param in the same length-prefixed block.
+			byte[] data = HelperRoutines.HexStringToByteArray(textBox.Text, "", "", false);
+			byte[] pbuf = new byte[1 + param.Length + data.Length];
+			pbuf[0] = (byte)(param.Length + data.Length);
 			Array.Copy(param, 0, pbuf, 1, param.Length);
+			Array.Copy(data, 0, pbuf, 1 + param.Length, data.Length);
 			if (Form.Context.FetchDeviceProxy() == null)
 			{
 				frmMain.CloseWait();
