@@ -51,6 +51,15 @@ namespace KC501Studio.Tests
             return states;
         }
 
+        private CommandResult RunBackupRead(ICProcessParameter parameter)
+        {
+            CommandResult result = null;
+            var command = new BackupReadCommand() { Device = proxy, Parameter = parameter };
+            command.CommandEvent += (c, e) => result = e.Result;
+            command.Execute();
+            return result;
+        }
+
         private static byte[] Memory(uint address, int count)
         {
             return Enumerable.Range((int)address, count).Select(a => (byte)a).ToArray();
@@ -115,10 +124,7 @@ namespace KC501Studio.Tests
         [Fact]
         public void BackupReadPostsTheReadBytes()
         {
-            CommandResult result = null;
-            var command = new BackupReadCommand() { Device = proxy, Parameter = Parameter(300, 0x300) };
-            command.CommandEvent += (c, e) => result = e.Result;
-            command.Execute();
+            var result = RunBackupRead(Parameter(300, 0x300));
             Assert.Null(result.Error);
             Assert.Equal(Memory(0x300, 300), (byte[])result.Data);
         }
@@ -128,11 +134,7 @@ namespace KC501Studio.Tests
         {
             UseScript(new[] { "BOOT" });
             Assert.Equal("Init ic failed.", Run(new ICReadStateMachine(proxy), Parameter(16, 0)).Last().Error.Message);
-            CommandResult result = null;
-            var command = new BackupReadCommand() { Device = proxy, Parameter = Parameter(16, 0) };
-            command.CommandEvent += (c, e) => result = e.Result;
-            command.Execute();
-            Assert.Equal("Init ic failed.", result.Error.Message);
+            Assert.Equal("Init ic failed.", RunBackupRead(Parameter(16, 0)).Error.Message);
 
             UseScript(ScriptBuilder.ChipFunctions);
             TestDevice.Stop();
