@@ -85,7 +85,7 @@ namespace KC501Studio.Tests
             AppContext.Default.OnCommand += answer;
             try
             {
-                manager.Generate(Function, new byte[0]);
+                manager.Generate(Function);
             }
             finally
             {

@@ -339,7 +339,7 @@ namespace KC501DeviceStandIn
         private void KeyFunction(byte requestNo, byte[] data)
         {
             byte[] block = new byte[data.Length > 6 ? data[6] : 0];
-            Array.Copy(data, 7, block, 0, Math.Min(block.Length, data.Length - 7));
+            if (data.Length > 7) Array.Copy(data, 7, block, 0, Math.Min(block.Length, data.Length - 7));
             if (block.Length == 0)
             {
                 block = AskInput("Input the key address");
