@@ -30,9 +30,12 @@ namespace Mirorel.KC501.Studio
         /// </summary>
         public void TriggerCommand(CommandEventArgs args)
         {
-            if (OnCommand != null)
+            // The handlers are read once, so a window that unsubscribes meanwhile does not leave a
+            // null to call.
+            var handlers = OnCommand;
+            if (handlers != null)
             {
-                OnCommand(this, args);
+                handlers(this, args);
             }
         }
         public const string ID_LEFTMENU_WIN = "leftmenu";

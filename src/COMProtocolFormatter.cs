@@ -17,6 +17,14 @@ namespace Mirorel.KC501.Studio
 
             int nextIndex = args.Offset;
             COMProtocol protocol = COMProtocol.Deserialize(args.Data, args.Offset, args.Available, out nextIndex);
+            // A skipped stray byte or bad frame is passed over here, so a whole frame behind it
+            // is still found in this call.
+            int start = args.Offset;
+            while (protocol == null && nextIndex > start && nextIndex < args.Offset + args.Available)
+            {
+                start = nextIndex;
+                protocol = COMProtocol.Deserialize(args.Data, start, args.Offset + args.Available - start, out nextIndex);
+            }
             if (protocol == null)
             {
                 args.Continue = true;

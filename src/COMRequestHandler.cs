@@ -131,8 +131,8 @@ namespace Mirorel.KC501.Studio
                             if (fargs.Continue)
                             {
                                 // Moves the unparsed bytes to the front of the buffer so later
-                                // reads append after them.
-                                buffer.Available = fargs.Available;
+                                // reads append after them; skipped bytes are no longer counted.
+                                buffer.Available = fargs.Available - (fargs.NextPackageOffset - fargs.Offset);
                                 buffer.Index = 0;
 
                                 if (fargs.NextPackageOffset > 0)
@@ -152,6 +152,7 @@ namespace Mirorel.KC501.Studio
                             }
                         }
                         fargs = null;
+                        isbusy = false;
                         // Only reports a result if no timeout has cleared receiving, so a late
                         // reply never overwrites the timeout result.
                         if (receiving)
@@ -160,12 +161,13 @@ namespace Mirorel.KC501.Studio
                             this.Response.SetResult(new COMResult() { Data = msg, Error = null });
                         }
                     }
-                    catch 
+                    catch (Exception e)
                     {
+                        isbusy = false;
                         if (receiving)
                         {
                             receiving = false;
-                            this.Response.SetResult(new COMResult() { Data = msg, Error = null });
+                            this.Response.SetResult(new COMResult() { Data = msg, Error = e });
                         }
                     }
                 });

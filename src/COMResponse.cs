@@ -6,8 +6,8 @@ using Mirorel.KC501.Studio;
 namespace Mirorel.KC501.Studio
 {
     /// <summary>
-    /// Sends a request and blocks until a reply frame arrives or the timeout passes. The result is
-    /// stored in a field and reused by later calls.
+    /// Sends a request and blocks until a reply frame arrives or the timeout passes. Each call
+    /// starts with no result and reuses one wait event.
     /// </summary>
     public class COMResponse
     {
@@ -34,11 +34,15 @@ namespace Mirorel.KC501.Studio
             CreateNewHandlerIfNecessary();
             try
             {
+                // The event is ready before the reader starts, so a reply that arrives very
+                // quickly still ends the wait.
+                this.result = null;
+                if (this.mre == null)
+                {
+                    this.mre = new ManualResetEvent(false);
+                }
+                this.mre.Reset();
                 this.handler.BeginSendRequest(timeout);
-                // The event is created after the reader starts, so a reply that arrives very
-                // quickly finds mre null in SetResult and the wait runs until the timeout. The
-                // stored result is still returned then.
-                this.mre = new ManualResetEvent(false);
                 if (this.mre.WaitOne(timeout))
                 {
                     return result;

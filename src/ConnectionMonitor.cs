@@ -164,13 +164,22 @@ namespace Mirorel.KC501.Studio
             System.Threading.Tasks.Task.Factory.StartNew(ScanWork, System.Threading.Tasks.TaskCreationOptions.LongRunning);
         }
 
+        /// <summary>
+        /// Closes the connected device, so the port is released; opening again scans anew.
+        /// </summary>
         protected override void OnClose()
         {
+            lock (syncroot)
+            {
+                if (device != null)
+                {
+                    device.Close();
+                }
+            }
         }
 
         /// <summary>
-        /// Exceptions are swallowed and skip the 1 s sleep, so a failure that keeps repeating makes
-        /// the loop retry with no delay.
+        /// A failed scan is written to the debug log, and the loop still waits 1 s before the next.
         /// </summary>
         private void ScanWork()
         {
@@ -179,11 +188,15 @@ namespace Mirorel.KC501.Studio
                 try
                 {
                     this.DoHeartbeat();
-                    Thread.Sleep(1000);
                 }
-                catch
+                catch (Exception e)
                 {
+                    if (AppContext.Default.IsDebugMode)
+                    {
+                        AppContext.Default.WriteDebugLog("scan failed: " + e.Message);
+                    }
                 }
+                Thread.Sleep(1000);
             }
         }
 	}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Mirorel.Enterprise;
 using Mirorel.KC501.Studio;
 using Mirorel.KC501.Studio.Core;
@@ -31,6 +32,12 @@ namespace KC501Studio.Tests
             Assert.Equal("1.0", proxy.Device.HardwareVersion);
             Assert.Equal("12345678", proxy.ExtraInformation.FPGAID);
             Assert.Equal("1.0", proxy.Device.ExtraInformation.EDogICFirewareVersion);
+
+            // Closing the monitor lets the device go; opening it again connects anew.
+            AppContext.Default.ConnectionMonitor.Close();
+            Assert.False(proxy.IsAvailable);
+            Thread.Sleep(1500);
+            TestDevice.Connect();
         }
 
         [Fact]
@@ -45,6 +52,11 @@ namespace KC501Studio.Tests
             Assert.Equal(0x10000, proxy.RPCFetchStorageSize());
             var size = proxy.RPCNotFunc(0xFFE1, HelperRoutines.Int2ByteArray(4), 0);
             Assert.Equal(0x10000, HelperRoutines.ByteArray2Int(size.Buffer, size.Index, true));
+
+            // A 600-byte chip read is answered in two blocks.
+            var chip = proxy.RPCFunc(1, 14, new byte[] { 11, 1, 0, 0, 2, 0x58, 0, 0, 1, 0, 1, 0 }, -1);
+            Assert.Equal(600, chip.Available);
+            Assert.Equal(Enumerable.Range(0x100, 600).Select(a => (byte)a), chip.Buffer.Skip(chip.Index).Take(600));
 
             // 600 bytes take two follow-up fetches; the key memory fills the first 256 of them.
             TestDevice.Device.KeyMemory[0] = 0x5A;
@@ -65,7 +77,7 @@ namespace KC501Studio.Tests
                 var small = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
                 Assert.NotNull(proxy.Download(16, small, 3000));
                 Assert.Equal(small, TestDevice.Device.Downloads[16]);
-                Assert.True(progress.Single().IsSuccess && progress.Single().Progress == 100.0);
+                Assert.True(progress.Single().IsSuccess && progress.Single().Progress == 1.0);
 
                 progress.Clear();
                 var large = Enumerable.Range(0, 1500).Select(i => (byte)(i * 7)).ToArray();

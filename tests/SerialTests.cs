@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Mirorel.KC501.Studio;
 using Mirorel.KC501.Studio.Core;
+using Mirorel.KC501.Studio.Protocols;
 using Xunit;
 
 namespace KC501Studio.Tests
@@ -99,6 +100,19 @@ namespace KC501Studio.Tests
             Assert.NotNull(COMProtocolFormatter.Deserialize(args));
             Assert.True(args.Continue);
             Assert.Equal(9, args.NextPackageOffset);
+            args = new FormatArgs() { Data = bad.Concat(shifted).ToArray(), Offset = 0, Available = 19 };
+            Assert.NotNull(COMProtocolFormatter.Deserialize(args));
+            Assert.Equal(19, args.NextPackageOffset);
+
+            // KC501 frames: a split header still arriving waits, a size too small for a frame
+            // resyncs, and a frame behind a stray byte is found.
+            var split = new KC501Message() { Header = new KC501MessageHeader() { ID = 0x1F, Splited = true, BlockCount = 2, BlockIndex = 1 }, data = new byte[] { 7 } }.Serialize();
+            Assert.Null(KC501Message.Deserialize(split.Take(7).ToArray(), 0, 7, out next));
+            Assert.Equal(0, next);
+            Assert.Null(KC501Message.Deserialize(new byte[] { 0x80, 0x10, 0x02, 1, 0x1F, 0, 0 }, 0, 7, out next));
+            Assert.Equal(1, next);
+            args = new FormatArgs() { Data = new byte[] { 0x11 }.Concat(split).ToArray(), Offset = 0, Available = split.Length + 1 };
+            Assert.Equal(2, KC501MessageFormater.Deserialize(args).Header.BlockCount);
         }
 
         [Fact]
@@ -108,20 +122,25 @@ namespace KC501Studio.Tests
             using (var port = new SerialPort("COM7", 115200))
             {
                 port.Open();
-                var reply = new COMProtocol() { cmd = 0x0201, data = new byte[] { 9 } }.Serialize();
+                // A stray byte before the reply is skipped.
+                var reply = new byte[] { 0x11 }.Concat(new COMProtocol() { cmd = 0x0201, data = new byte[] { 9 } }.Serialize()).ToArray();
                 var far = Task.Run(() => { var got = pty.Read(Frame.Length); pty.Write(reply); return got; });
-                var result = Request(port).GetResponse().SendRequestForResult(3000);
+                var response = Request(port).GetResponse();
+                var result = response.SendRequestForResult(3000);
                 Assert.Equal(Frame, far.Result);
                 Assert.Null(result.Error);
                 Assert.Equal(0x0201, result.Data.cmd);
                 Assert.Equal(new byte[] { 9 }, result.Data.data);
 
-                Request(port).GetResponse().SendRequest();
-                Assert.Equal(Frame, pty.Read(Frame.Length));
-
-                var silent = Request(port).GetResponse().SendRequestForResult(300);
+                // The same response sends again, and with no reply times out.
+                var sent = Task.Run(() => pty.Read(Frame.Length));
+                var silent = response.SendRequestForResult(300);
                 Assert.IsType<TimeoutException>(silent.Error);
                 Assert.Null(silent.Data);
+                Assert.True(sent.Wait(1000));
+
+                Request(port).GetResponse().SendRequest();
+                Assert.Equal(Frame, pty.Read(Frame.Length));
             }
         }
 
@@ -140,7 +159,8 @@ namespace KC501Studio.Tests
         private class CountingAction : IHeartbeatAction
         {
             public int Count;
-            public void DoHeartbeat() { Interlocked.Increment(ref Count); }
+            public readonly ManualResetEvent Release = new ManualResetEvent(false);
+            public void DoHeartbeat() { Interlocked.Increment(ref Count); Release.WaitOne(); }
         }
 
         [Fact]
@@ -155,8 +175,10 @@ namespace KC501Studio.Tests
                     Thread.Sleep(200);
                 }
                 Assert.Equal(0, action.Count);
+                // Stopped while a heartbeat runs, it sends no more.
                 Assert.True(TestDevice.WaitUntil(() => action.Count > 0, 3000));
                 heartbeat.Stop();
+                action.Release.Set();
                 int count = action.Count;
                 Thread.Sleep(1600);
                 Assert.Equal(count, action.Count);

@@ -47,6 +47,8 @@ namespace KC501Studio.Tests
                 Device = new KC501Device("COM3");
                 Device.Start();
             }
+            // A closed monitor has let its device go without a disconnect event.
+            if (!AppContext.Default.FetchDeviceProxy().IsAvailable) connected = false;
             AppContext.Default.ConnectionMonitor.Open();
             Assert.True(WaitUntil(() => connected, 20000), "the stand-in did not connect");
             return AppContext.Default.FetchDeviceProxy();

@@ -461,7 +461,7 @@ namespace Mirorel.KC501.Studio.Core
                     {
                         {
                             PostDownloadProgressChanged(new SendProgressChangedEventArgs(
-                                SendSource.Download, 100.0, result.Buffer[result.Index] == 0));
+                                SendSource.Download, 1.0, result.Buffer[result.Index] == 0));
                         }
                     }
                     return;
@@ -509,8 +509,7 @@ namespace Mirorel.KC501.Studio.Core
                     if (result != null)
                     {
                         {
-                            // Progress here is a fraction from 0 to 1, whereas the single-frame
-                            // path reports 100.0.
+                            // Progress is a fraction from 0 to 1, as on the single-frame path.
                             var persent = ((double)(i * conteach + curcount)) / ((double)data.Length);
                             var isOK = result.Buffer[result.Index] == 0;
                             PostDownloadProgressChanged(new SendProgressChangedEventArgs(
@@ -863,8 +862,8 @@ namespace Mirorel.KC501.Studio.Core
                 machine.State = willState;
             }
 
-            // If the send fails, the registered machine is not removed, and a later request
-            // reusing this number will throw on Add.
+            // If the send fails, the registered machine is removed, so a later request can reuse
+            // this number.
             if (lastDevice.SendMessage(message))
             {
                 var watch = WatchPointManager.Default.Get("send origin");
@@ -897,6 +896,10 @@ namespace Mirorel.KC501.Studio.Core
                         return null;
                     }
                 }
+            }
+            else if (machine != null)
+            {
+                machines.RemoveMachine(mid);
             }
             return null;
         }
@@ -1058,11 +1061,11 @@ namespace Mirorel.KC501.Studio.Core
                     // Block 1 starts a fresh buffer, so blocks must arrive in order starting at
                     // index 1.
                     byte[] buffer = new byte[message.Header.BlockCount * 512];
-                    // Available starts at the full buffer length and grows with every block, so it
-                    // overstates the received data for split replies.
+                    // Available starts at 0 and grows with every block, so it counts the received
+                    // data.
                     sb = new StateBuffer()
                     {
-                        Available = buffer.Length,
+                        Available = 0,
                         Buffer = buffer,
                         Index = 0,
                         Length = buffer.Length

@@ -11,6 +11,8 @@ namespace Mirorel.KC501.Studio.Core
 	{
 		private Timer timer;
 		private DateTime lastDtime;
+		private readonly object syncroot = new object();
+		private bool stopped;
 
 		/// <div class="en">
 
@@ -77,6 +79,7 @@ namespace Mirorel.KC501.Studio.Core
 				// Recording the time here makes the next tick skip the heartbeat unless a full
 				// Interval passes with no further Reset.
 				lastDtime = DateTime.Now;
+				stopped = false;
 				if (!immediately)
 				{
 					// Ticking at half the interval means the heartbeat fires between Interval and
@@ -98,7 +101,11 @@ namespace Mirorel.KC501.Studio.Core
 
 		public void Stop()
 		{
-			timer.Change(-1, -1);
+			lock (syncroot)
+			{
+				stopped = true;
+				timer.Change(-1, -1);
+			}
 		}
 
 		/// <div class="en">
@@ -227,8 +234,16 @@ namespace Mirorel.KC501.Studio.Core
 
 		private void OnTick(object state)
 		{
-			// The timer is disarmed first so a slow DoHeartbeat cannot overlap with another tick.
-			timer.Change(-1, -1);
+			// The timer is disarmed first so a slow DoHeartbeat cannot overlap with another tick;
+			// a tick that comes after Stop or Dispose does nothing.
+			lock (syncroot)
+			{
+				if (stopped)
+				{
+					return;
+				}
+				timer.Change(-1, -1);
+			}
 			DateTime now = DateTime.Now;
 			if (now.Subtract(lastDtime).TotalMilliseconds >= Interval)
 			{
@@ -249,8 +264,14 @@ namespace Mirorel.KC501.Studio.Core
 			try
 			{
 				// After any tick the period becomes Interval, replacing the half-interval period
-				// that Reset set.
-				timer.Change(Interval, Interval);
+				// that Reset set; a Stop during the tick keeps the timer disarmed.
+				lock (syncroot)
+				{
+					if (!stopped)
+					{
+						timer.Change(Interval, Interval);
+					}
+				}
 			}
 			catch
 			{

@@ -162,6 +162,8 @@ namespace Mirorel.KC501.Studio.Protocols
             }
             catch (Exception)
             {
+                // A failed read, such as from a lost device, ends the link.
+                Close();
             }
 
             if (read_count == 0)

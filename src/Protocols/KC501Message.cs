@@ -151,9 +151,9 @@ namespace Mirorel.KC501.Studio.Protocols
             if (msg.Splited)
             {
                 //
-                // 如果剩余要解释的字节大于当前位置需要计数则继续解释否则退出
+                // 剩余字节要容纳分包数和分包序号（4个字节）才继续解释否则退出
                 //
-                if (size > pos - offset)
+                if (size >= pos - offset + 4)
                 {
                     //进一步解释并字节计数
                     msg.BlockCount = (ushort)HELPER.ByteArray2Short(data, pos, true);
@@ -301,6 +301,14 @@ namespace Mirorel.KC501.Studio.Protocols
             KC501MessageHeader header = KC501MessageHeader.Deserialize(data, offset, size);
             if (header == null)   return null;
 
+            // A package size below the header plus checksum is no frame: skip the start byte
+            // and resync.
+            if (header.PackageSize < header.GetHeadSize() + 1)
+            {
+                nextParseIndex = offset + 1;
+                return null;
+            }
+
             //计算数据正文的长度
             ushort datasize = header.GetContentSize();
 
@@ -355,6 +363,17 @@ namespace Mirorel.KC501.Studio.Protocols
             // 按照协议解释，返回解析出的消息
             //
             KC501Message msg = KC501Message.Deserialize(args.Data, args.Offset, args.Available, out parseIndex);
+
+            //
+            // A skipped stray byte or bad frame is passed over here, so a whole frame behind it
+            // is still found in this call.
+            //
+            int start = args.Offset;
+            while (msg == null && parseIndex > start && parseIndex < args.Offset + args.Available)
+            {
+                start = parseIndex;
+                msg = KC501Message.Deserialize(args.Data, start, args.Offset + args.Available - start, out parseIndex);
+            }
             
             //
             // 解释失败！直接返回

@@ -1,7 +1,8 @@
 // Stand-in for the KC501 programmer device (a device is not rebuilt). It serves a pseudo-terminal
 // whose slave is linked under a port name (default COM3) in the working directory, frames and
 // parses the KC501 bytes itself, and answers from its own state: versions, mode, a 64 KiB chip
-// memory, a 256-byte key memory and what was downloaded to it.
+// memory, a 256-byte key memory and what was downloaded to it. An answer longer than a 512-byte
+// frame is split into numbered blocks.
 // Usage: mono KC501Device.exe [port] [firmware major.minor] [fpga major.minor]
 using System;
 using System.Collections.Generic;
@@ -160,26 +161,46 @@ namespace KC501DeviceStandIn
             return data;
         }
 
-        private void Send(byte messageNo, byte id, byte[] data)
+        /// <summary>
+        /// A block count above 0 sends a split frame: the split flag, then block count and index.
+        /// </summary>
+        private void Send(byte messageNo, byte id, byte[] data, int blockCount = 0, int blockIndex = 0)
         {
-            int length = 5 + data.Length + 1;
+            int header = blockCount > 0 ? 9 : 5;
+            int length = header + data.Length + 1;
             var frame = new byte[length];
             frame[0] = 0x80;
             frame[1] = (byte)(0x10 | (length >> 8));
             frame[2] = (byte)length;
             frame[3] = messageNo;
-            frame[4] = id;
-            Array.Copy(data, 0, frame, 5, data.Length);
+            frame[4] = (byte)(blockCount > 0 ? id | 0x20 : id);
+            if (blockCount > 0)
+            {
+                BigEndian((uint)blockCount, 2).CopyTo(frame, 5);
+                BigEndian((uint)blockIndex, 2).CopyTo(frame, 7);
+            }
+            Array.Copy(data, 0, frame, header, data.Length);
             for (int i = 0; i < length - 1; i++) frame[length - 1] ^= frame[i];
             write(master, frame, (IntPtr)frame.Length);
         }
 
+        /// <summary>
+        /// An answer whose frame would pass 512 bytes goes as numbered blocks of at most 502 data
+        /// bytes, each starting with the request's number.
+        /// </summary>
         private void Answer(byte requestNo, params byte[] data)
         {
-            var reply = new byte[data.Length + 1];
-            reply[0] = requestNo;
-            Array.Copy(data, 0, reply, 1, data.Length);
-            Send(++no, 0x1F, reply);
+            const int part = 501;
+            int blocks = 5 + 1 + data.Length + 1 > 512 ? (data.Length + part - 1) / part : 0;
+            byte answerNo = ++no;
+            for (int i = 0; i < Math.Max(blocks, 1); i++)
+            {
+                int size = blocks > 0 ? Math.Min(part, data.Length - i * part) : data.Length;
+                var reply = new byte[size + 1];
+                reply[0] = requestNo;
+                Array.Copy(data, i * part, reply, 1, size);
+                Send(answerNo, 0x1F, reply, blocks, i + 1);
+            }
         }
 
         private static byte[] BigEndian(uint value, int size)
