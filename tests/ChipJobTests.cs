@@ -90,6 +90,19 @@ namespace KC501Studio.Tests
         }
 
         [Fact]
+        public void BlockDataIsSentOnlyWhenNotReading()
+        {
+            // The read machines given data send it; the write machine given a read sends the
+            // header alone.
+            var data = Enumerable.Range(0, 256).Select(i => (byte)(i * 3)).ToArray();
+            Run(new ICReadStateMachine(proxy), Parameter(256, 0x4000, content: data));
+            Assert.Equal(data, TestDevice.Device.ChipMemory.Skip(0x4000).Take(256));
+            Run(new ICUnlockReadStateMachine(proxy), Parameter(256, 0x5000, content: data));
+            Assert.Equal(data, TestDevice.Device.ChipMemory.Skip(0x5000).Take(256));
+            Assert.Null(Run(new ICWriteStateMachine(proxy), Parameter(16, 0x10)).Last().Error);
+        }
+
+        [Fact]
         public void ReadIdLockAndEditCopyTheChipId()
         {
             var machines = new StateMachine<ICProcessParameter>[] { new ICReadIDStateMachine(proxy), new ICLockStateMachine(proxy), new ICEditEEnNVRStateMachine(proxy) };

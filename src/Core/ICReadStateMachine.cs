@@ -70,9 +70,9 @@ namespace Mirorel.KC501.Studio.Core
                         // read sends the header alone.
                         byte[] sendBuffer = new byte[12 + (message.IsRead ? 0 : sendLen)];
                         int index = 0;
-                        // The first byte holds the length of what follows it: 11 for a bare
-                        // header.
-                        sendBuffer[index] = (byte)(sendBuffer.Length - 1);
+                        // The first byte holds the length of the rest of the header, 11; the
+                        // length field gives the size of any block data after it.
+                        sendBuffer[index] = 11;
                         index++;
                         // Command byte: 0x01 reads and 0x02 writes.
                         sendBuffer[index] = message.IsRead ? (byte)0x01 : (byte)0x02;
@@ -83,6 +83,10 @@ namespace Mirorel.KC501.Studio.Core
                         index += 4;
                         Array.Copy(HelperRoutines.UShort2ByteArray(message.BlockSize), 0, sendBuffer, index, 2);
                         index += 2;
+                        if (!message.IsRead)
+                        {
+                            Array.Copy(message.Content, startIndex, sendBuffer, index, sendLen);
+                        }
                         // Calls the script function at message.FuncLine and waits up to
                         // TIMEOUT_MILlSECONDS for the answer.
                         var buffer = Device.RPCFunc(message.FuncLine, 14, sendBuffer, -1, TIMEOUT_MILlSECONDS);

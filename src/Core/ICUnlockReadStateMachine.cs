@@ -65,7 +65,8 @@ namespace Mirorel.KC501.Studio.Core
                         // when IsRead is false.
                         byte[] sendBuffer = new byte[12 + (message.IsRead ? 0 : sendLen)];
                         int index = 0;
-                        sendBuffer[index] = (byte)(sendBuffer.Length - 1);
+                        // The rest of the header is 11 bytes; the length field sizes the data.
+                        sendBuffer[index] = 11;
                         index++;
                         sendBuffer[index] = message.IsRead ? (byte)0x01 : (byte)0x02;
                         index++;
@@ -75,7 +76,10 @@ namespace Mirorel.KC501.Studio.Core
                         index += 4;
                         Array.Copy(HelperRoutines.UShort2ByteArray(message.BlockSize), 0, sendBuffer, index, 2);
                         index += 2;
-                        
+                        if (!message.IsRead)
+                        {
+                            Array.Copy(message.Content, startIndex, sendBuffer, index, sendLen);
+                        }
                         var buffer = Device.RPCFunc(message.FuncLine, 14, sendBuffer, -1, TIMEOUT_MILlSECONDS);
                         state.Data = buffer;
                         // A lone 0x01 byte or a null answer means the device failed this block.

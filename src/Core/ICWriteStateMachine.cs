@@ -64,10 +64,11 @@ namespace Mirorel.KC501.Studio.Core
                             sendLen = message.Content.Length - i * 256;
                         }
                         // For writes the frame is the 12-byte header followed by the block. The
-                        // first byte then reads 11 + sendLen, which is 267 for a full block.
+                        // first byte reads 11, the rest of the header; the length field gives
+                        // the block's size, 256 for a full block.
                         byte[] sendBuffer = new byte[12 + (message.IsRead ? 0 : sendLen)];
                         int index = 0;
-                        sendBuffer[index] = (byte)(sendBuffer.Length-1);
+                        sendBuffer[index] = 11;
                         index++;
                         sendBuffer[index] = message.IsRead ? (byte)0x01 : (byte)0x02;
                         index++;
@@ -78,8 +79,12 @@ namespace Mirorel.KC501.Studio.Core
                         Array.Copy(HelperRoutines.UShort2ByteArray(message.BlockSize), 0, sendBuffer, index, 2);
                         index += 2;
 
-                        // The block data follows the header directly, at offset 12.
-                        Array.Copy(message.Content, startIndex, sendBuffer, index, sendLen);
+                        // The block data follows the header directly, at offset 12; a read
+                        // sends the header alone.
+                        if (!message.IsRead)
+                        {
+                            Array.Copy(message.Content, startIndex, sendBuffer, index, sendLen);
+                        }
                        
                         var answer = Device.RPCFunc(message.FuncLine, 14, sendBuffer, -1, TIMEOUT_MILlSECONDS);
                         // Only a first byte of 0x01 marks failure here. There is no length check

@@ -309,7 +309,8 @@ namespace KC501DeviceStandIn
         }
 
         /// <summary>
-        /// The block after the function line: length, command, count, address, block size, data.
+        /// The block after the function line: length of the rest of the header, command, count,
+        /// address, block size, then the data.
         /// </summary>
         private void ChipFunction(byte requestNo, byte[] data)
         {
@@ -321,9 +322,10 @@ namespace KC501DeviceStandIn
                 return;
             }
             byte command = data[7];
+            int start = 7 + data[6];
             int count = (int)ReadBigEndian(data, 8, 4);
             int address = (int)ReadBigEndian(data, 12, 4);
-            if ((command == 1 || command == 2) && address + Math.Max(count, data.Length - 18) > ChipMemorySize)
+            if ((command == 1 || command == 2) && address + Math.Max(count, data.Length - start) > ChipMemorySize)
             {
                 Log(string.Format("E:0x{0:X4} is outside the chip", address));
                 Answer(requestNo, 1);
@@ -342,8 +344,8 @@ namespace KC501DeviceStandIn
             }
             else if (command == 2)
             {
-                Log(string.Format("I:write {0} bytes at 0x{1:X4}", data.Length - 18, address));
-                Array.Copy(data, 18, ChipMemory, address, data.Length - 18);
+                Log(string.Format("I:write {0} bytes at 0x{1:X4}", data.Length - start, address));
+                Array.Copy(data, start, ChipMemory, address, Math.Max(0, data.Length - start));
                 Answer(requestNo, 0);
             }
             else
