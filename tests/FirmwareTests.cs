@@ -43,11 +43,11 @@ namespace KC501Studio.Tests
         /// <summary>
         /// A new stand-in connects after the manager is made, so the manager checks fws/ for it.
         /// </summary>
-        private OTAManager ConnectManager()
+        private OTAManager ConnectManager(byte[] firmware = null)
         {
             var ota = new OTAManager(AppContext.Default);
             ota.OTAStateChanged += (s, e) => { lock (states) states.Add(e); };
-            TestDevice.Reconnect();
+            TestDevice.Reconnect(firmware);
             return ota;
         }
 
@@ -96,6 +96,45 @@ namespace KC501Studio.Tests
                 Assert.Equal(1, done.Firmware);
                 Assert.Equal(data, TestDevice.Device.Downloads[1]);
                 Assert.Equal(new byte[] { 1, 1 }, TestDevice.Device.FpgaVersion);
+            }
+        }
+
+        [Fact]
+        public void EncryptionChipFirmwareFollowsTheMainFirmware()
+        {
+            WriteFirmware("1_0_main_1.1.bin", 10);
+            var data = WriteFirmware("1_2_dog_1.1.bin", 10);
+            using (var ota = ConnectManager())
+            {
+                Assert.True(ota.HasNewEncrytICFirmware);
+                ota.StartOTAIfNecessary();
+                var done = WaitForState(s => s.Firmware == 2 && s.Progress >= 100 || s.Error != null);
+                Assert.Null(done.Error);
+                Assert.Equal(data, TestDevice.Device.Downloads[2]);
+                Assert.Equal(new byte[] { 1, 1 }, TestDevice.Device.DogVersion);
+            }
+        }
+
+        [Fact]
+        public void VersionsCompareByNumber()
+        {
+            WriteFirmware("1_0_main_10.0.bin", 10);
+            using (var ota = ConnectManager(new byte[] { 9, 0 }))
+            {
+                Assert.True(ota.HasNewMainFirmware);
+            }
+        }
+
+        [Fact]
+        public void VersionOutOfRangeFailsTheStage()
+        {
+            WriteFirmware("1_0_main_300.0.bin", 10);
+            using (var ota = ConnectManager())
+            {
+                ota.StartOTAIfNecessary();
+                var failed = WaitForState(s => s.Error != null);
+                Assert.Equal("OTAFailed", failed.Error.Message);
+                Assert.Equal(0, failed.Firmware);
             }
         }
 

@@ -40,11 +40,12 @@ namespace KC501Studio.Tests
             };
         }
 
-        public static DeviceProxy Connect()
+        public static DeviceProxy Connect(byte[] firmware = null)
         {
             if (Device == null)
             {
                 Device = new KC501Device("COM3");
+                if (firmware != null) Device.FirmwareVersion = firmware;
                 Device.Start();
             }
             // A closed monitor has let its device go without a disconnect event.
@@ -55,15 +56,16 @@ namespace KC501Studio.Tests
         }
 
         /// <summary>
-        /// Stops the stand-in and connects a new one, so the context raises its connect events again.
+        /// Stops the stand-in and connects a new one, with the given firmware version, so the context
+        /// raises its connect events again.
         /// </summary>
-        public static DeviceProxy Reconnect()
+        public static DeviceProxy Reconnect(byte[] firmware = null)
         {
             Connect();
             lock (Events) Events.Clear();
             Stop();
             Assert.NotNull(WaitForEvent(AppContext.EVENT_DEVICE_DISCONNECTED));
-            return Connect();
+            return Connect(firmware);
         }
 
         public static void Stop()

@@ -139,8 +139,6 @@ namespace Mirorel.KC501.Studio.Core
                 // read its model and versions.
                 UpdateDeviceInfoCache(args.CommandData as DeviceInfo);
                 newMainPath = CheckNewFirmware(0);
-                // CheckNewFirmware has no version comparison for type 2, so it always returns null
-                // here and HasNewEncrytICFirmware ends up false.
                 newEncrytICPath = CheckNewFirmware(2);
                 HasNewMainFirmware = !string.IsNullOrEmpty(newMainPath);
                 HasNewEncrytICFirmware = !string.IsNullOrEmpty(newEncrytICPath);
@@ -170,6 +168,11 @@ namespace Mirorel.KC501.Studio.Core
                             Context.WriteDebugLog("fpga ota start.");
                         currentOTA = OTAType.FPGA;
                         StartFPGAOTA();
+                    } else if (HasNewEncrytICFirmware) {
+                        if(Context.IsDebugMode)
+                            Context.WriteDebugLog("encrypt ic ota start.");
+                        currentOTA = OTAType.EncryptIC;
+                        StartEncryptICOTA();
                     } else {
                         currentOTA = OTAType.None;
                         Context.FetchDeviceProxy().OnDownloadProgressChanged -= OTAManager_OnDownloadProgressChanged;
@@ -219,13 +222,13 @@ namespace Mirorel.KC501.Studio.Core
                     currentOTA = OTAType.FPGA;
                     StartFPGAOTA();          
                 } else {
-                    // currentOTA is reset before the failure is posted, so the reported stage byte
-                    // is that of None, not the stage that failed.
+                    // The failure is reported with the stage that failed, before currentOTA is reset.
+                    OTAType failed = currentOTA;
                     currentOTA = OTAType.None;
                     Context.FetchDeviceProxy().OnDownloadProgressChanged -= OTAManager_OnDownloadProgressChanged;
                     if (Context.IsDebugMode)
                         Context.WriteDebugLog("ota failed.");                    
-                        PostOTAStateChanged(new OTAState(Context.FetchDeviceProxy().Device.Model, (byte)currentOTA, args.Progress*100.0, new Exception("OTAFailed")));
+                        PostOTAStateChanged(new OTAState(Context.FetchDeviceProxy().Device.Model, (byte)failed, args.Progress*100.0, new Exception("OTAFailed")));
                 }                
             }
         }
@@ -239,11 +242,12 @@ namespace Mirorel.KC501.Studio.Core
         protected override void DisposeManagedResource()
         {
             Context.OnCommand -=  Context_OnCommand;  
+            Context.FetchDeviceProxy().OnDownloadProgressChanged -= OTAManager_OnDownloadProgressChanged;
         }
 
         /// <summary>
-        /// Runs the download on a new thread so the caller is not blocked. All exceptions are
-        /// swallowed, so a bad version string or an unreadable file produces no failure event.
+        /// Runs the download on a new thread so the caller is not blocked. A bad version string or
+        /// an unreadable file is reported as a failed download.
         /// </summary>
         private void DownloadWrap(string path,byte fwtype,string ver) {
             new System.Threading.Thread(() => {
@@ -269,7 +273,9 @@ namespace Mirorel.KC501.Studio.Core
                     Context.FetchDeviceProxy().Download(fwtype, data, (fwtype==1? 180000 : 10000),version);      
                     data = null;                
                 }
-                catch { }
+                catch {
+                    OTAManager_OnDownloadProgressChanged(this, new SendProgressChangedEventArgs(SendSource.Download, 0.0, false));
+                }
             }){ CurrentCulture= System.Threading.Thread.CurrentThread.CurrentCulture, CurrentUICulture = System.Threading.Thread.CurrentThread.CurrentUICulture }.Start();
         }
 
@@ -292,8 +298,8 @@ namespace Mirorel.KC501.Studio.Core
         }
 
         /// <summary>
-        /// Returns a firmware path only when the file's version sorts after the device's version.
-        /// Only types 0 and 1 are compared, and any other type returns null.
+        /// Returns a firmware path only when the file's version is above the device's version: the
+        /// main firmware, the FPGA or the encryption chip's, which comes with the extra information.
         /// </summary>
         private string CheckNewFirmware(byte fwtype) {            
             string path = FirmwareHelper.FindFirmware(this.Context.FetchDeviceProxy().Device.Model,fwtype, this.Context.FetchDeviceProxy().ExtraInformation);                  
@@ -303,18 +309,30 @@ namespace Mirorel.KC501.Studio.Core
             string version = ParseVersion(path);
             if (fwtype == 0) {
                 
-                // This is an ordinal string comparison, not a numeric one. For example, "10.0"
-                // sorts before "9.0".
-                if (version.CompareTo(this.Context.FetchDeviceProxy().Device.FirmwareVersion)>0) {
+                if (IsNewer(version, this.Context.FetchDeviceProxy().Device.FirmwareVersion)) {
                     return path;
                 }
                 
             } else if (fwtype == 1) {                
-                if (version.CompareTo(Context.FetchDeviceProxy().Device.FPGAVersion) > 0) {
+                if (IsNewer(version, Context.FetchDeviceProxy().Device.FPGAVersion)) {
                     return path;
                 }                
-            } 
+            } else if (fwtype == 2) {
+                var extra = Context.FetchDeviceProxy().ExtraInformation;
+                if (extra != null && IsNewer(version, extra.EDogICFirewareVersion)) {
+                    return path;
+                }
+            }
             return null;
+        }
+
+        /// <summary>
+        /// Compares "major.minor" versions by number, so "10.0" is newer than "9.0"; a version that
+        /// does not parse is never newer.
+        /// </summary>
+        private static bool IsNewer(string version, string current) {
+            Version v, c;
+            return Version.TryParse(version, out v) && Version.TryParse(current, out c) && v > c;
         }
 
         private void UpdateDeviceInfoCache(DeviceInfo device) {
@@ -357,7 +375,7 @@ namespace Mirorel.KC501.Studio.Core
                     if (paths == null || paths.Length == 0) return null;
                     List<string> fs = new List<string>();
                     foreach (var p in paths) {                        
-                        if (ParseVersion(p).CompareTo(this.Context.FetchDeviceProxy().Device.FPGAVersion) > 0)                        
+                        if (IsNewer(ParseVersion(p), this.Context.FetchDeviceProxy().Device.FPGAVersion))                        
                             fs.Add(p);                        
                     }
                     if (fs.Count == 0) return null;
@@ -366,7 +384,7 @@ namespace Mirorel.KC501.Studio.Core
                     return v;
                 }                
             } else {
-                if (ParseVersion(path).CompareTo(this.Context.FetchDeviceProxy().Device.FPGAVersion)>0) {
+                if (IsNewer(ParseVersion(path), this.Context.FetchDeviceProxy().Device.FPGAVersion)) {
                     v.FirmwarePath = new string[] { path };
                     v.Enumerator.MoveNext();
                     return v;
