@@ -135,6 +135,9 @@ namespace KC501Studio.Tests
             File.WriteAllText(Path.Combine(xths, "key_zh.json"), "{\"KEY_OK\": \"钥匙 %d 于 %02X\"}");
             Assert.Equal("Key 5 at 1F", DeviceString.Parse("I:#KEY_OK\"5,1F", AppContext.Default).ToFormatString());
             Assert.Equal("plain text", DeviceString.Parse("I:plain text", AppContext.Default).ToFormatString());
+            // An unsupported sequence uses up one index; a '%' at the end stays.
+            Assert.Equal("Rate %s: 1F 5", DeviceString.Parse("I:Rate %s: %02X %d\"x,1F,5", AppContext.Default).ToFormatString());
+            Assert.Equal("done 100%", DeviceString.Parse("I:done 100%", AppContext.Default).ToFormatString());
             var culture = Thread.CurrentThread.CurrentUICulture;
             Thread.CurrentThread.CurrentUICulture = new CultureInfo("zh-CN");
             try

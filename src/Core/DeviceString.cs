@@ -27,7 +27,8 @@ namespace Mirorel.KC501.Studio.Core
                 indexOfParams++;
                 if (indexOfFormat > -1)
                 {
-                    string format = Text.Substring(indexOfFormat+1, 1);
+                    // A '%' that ends the text is kept as it is.
+                    string format = indexOfFormat + 1 < Text.Length ? Text.Substring(indexOfFormat+1, 1) : "";
                     switch (format)
                     {
                         case "d":
@@ -35,14 +36,12 @@ namespace Mirorel.KC501.Studio.Core
                             startIndex = Text.IndexOf("%", indexOfFormat + 2);
                             break;
                         case "0":
-                            // This throws if the text ends fewer than three characters after the
-                            // '%'.
-                            if (Text.Substring(indexOfFormat+1,3) == "02X")
+                            if (Text.Substring(indexOfFormat+1).StartsWith("02X", StringComparison.Ordinal))
                             {
                                 Text = Text.Substring(0, indexOfFormat) + "{" + indexOfParams + "}" +Text.Substring(indexOfFormat + 4); ;
-                                // The search restarts from the beginning. This works because every
-                                // converted placeholder no longer contains '%'.
-                                startIndex = Text.IndexOf("%");
+                                // The search goes on after the placeholder, so a skipped '%' before it
+                                // is not counted again.
+                                startIndex = Text.IndexOf("%", indexOfFormat + 2);
                             }
                             else
                             {
@@ -90,7 +89,8 @@ namespace Mirorel.KC501.Studio.Core
                     strOut.ResID = parts[0].Substring(1);
                 }
                 
-                string transtext = "";
+                // Without a key script's texts the id stays as it is.
+                string transtext = strOut.ResID;
                 FunctionLocalizer.Localize(context, (lm) =>
                 {
                     transtext = lm.Text(strOut.ResID);

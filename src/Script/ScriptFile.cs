@@ -290,6 +290,8 @@ namespace Mirorel.KC501.Studio.Script
                 fsbin.Read(regconfigBuf, 0, regconfigBuf.Length);
 
                 regconfigBuf = ZlibHelper.Default.ZlibDecompress(regconfigBuf, 0, regconfigBuf.Length);
+                if (regconfigBuf == null)
+                    return;
                 ConfigData = regconfigBuf;
                 ConfigInfo config = ConfigInfo.Deserialize(regconfigBuf, 0, ConfigInfo.SIZE);                
                 this.Config = config;
@@ -321,6 +323,8 @@ namespace Mirorel.KC501.Studio.Script
                 fsbin.Read(registerBuf, 0, registerBuf.Length);
 
                 registerBuf = ZlibHelper.Default.ZlibDecompress(registerBuf, 0, registerBuf.Length);
+                if (registerBuf == null)
+                    return;
 
                 List<RegisterInfo> registers = new List<RegisterInfo>();
 
