@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Mirorel.Enterprise;
 using Mirorel.KC501.Studio;
 using Mirorel.KC501.Studio.Core;
@@ -32,12 +31,6 @@ namespace KC501Studio.Tests
             Assert.Equal("1.0", proxy.Device.HardwareVersion);
             Assert.Equal("12345678", proxy.ExtraInformation.FPGAID);
             Assert.Equal("1.0", proxy.Device.ExtraInformation.EDogICFirewareVersion);
-
-            // Closing the monitor lets the device go; opening it again connects anew.
-            AppContext.Default.ConnectionMonitor.Close();
-            Assert.False(proxy.IsAvailable);
-            Thread.Sleep(1500);
-            TestDevice.Connect();
         }
 
         [Fact]

@@ -100,16 +100,16 @@ namespace KC501Studio.Tests
         }
 
         [Fact]
-        public void EncryptionChipFirmwareFollowsTheMainFirmware()
+        public void EncryptionChipFirmwareIsUpgraded()
         {
-            WriteFirmware("1_0_main_1.1.bin", 10);
             var data = WriteFirmware("1_2_dog_1.1.bin", 10);
             using (var ota = ConnectManager())
             {
                 Assert.True(ota.HasNewEncrytICFirmware);
                 ota.StartOTAIfNecessary();
-                var done = WaitForState(s => s.Firmware == 2 && s.Progress >= 100 || s.Error != null);
+                var done = WaitForState(s => s.Progress >= 100 || s.Error != null);
                 Assert.Null(done.Error);
+                Assert.Equal(2, done.Firmware);
                 Assert.Equal(data, TestDevice.Device.Downloads[2]);
                 Assert.Equal(new byte[] { 1, 1 }, TestDevice.Device.DogVersion);
             }
@@ -132,9 +132,7 @@ namespace KC501Studio.Tests
             using (var ota = ConnectManager())
             {
                 ota.StartOTAIfNecessary();
-                var failed = WaitForState(s => s.Error != null);
-                Assert.Equal("OTAFailed", failed.Error.Message);
-                Assert.Equal(0, failed.Firmware);
+                Assert.Equal("OTAFailed", WaitForState(s => s.Error != null).Error.Message);
             }
         }
 

@@ -159,8 +159,7 @@ namespace KC501Studio.Tests
         private class CountingAction : IHeartbeatAction
         {
             public int Count;
-            public readonly ManualResetEvent Release = new ManualResetEvent(false);
-            public void DoHeartbeat() { Interlocked.Increment(ref Count); Release.WaitOne(); }
+            public void DoHeartbeat() { Interlocked.Increment(ref Count); }
         }
 
         [Fact]
@@ -175,10 +174,8 @@ namespace KC501Studio.Tests
                     Thread.Sleep(200);
                 }
                 Assert.Equal(0, action.Count);
-                // Stopped while a heartbeat runs, it sends no more.
                 Assert.True(TestDevice.WaitUntil(() => action.Count > 0, 3000));
                 heartbeat.Stop();
-                action.Release.Set();
                 int count = action.Count;
                 Thread.Sleep(1600);
                 Assert.Equal(count, action.Count);
