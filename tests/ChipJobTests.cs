@@ -71,7 +71,7 @@ namespace KC501Studio.Tests
             var parameter = Parameter(600, 0x100);
             var machine = new ICReadStateMachine(proxy);
             var progress = new List<int>();
-            machine.OnStateChanged += (s, e) => progress.Add(e.UserState1 == null ? -1 : ((ICReadState)e.UserState1).Progresss);
+            machine.OnStateChanged += (s, e) => progress.Add(e.UserState1 == null ? -1 : ((ICReadState)e.UserState1).Progress);
             Assert.Null(Run(machine, parameter).Last().Error);
             Assert.Equal(new[] { -1, 42, 85, 100, 100 }, progress);
             Assert.Equal(Memory(0x100, 600), parameter.Content);

@@ -23,7 +23,7 @@ namespace Mirorel.KC501.Studio.Core
     /// </summary>
     public abstract class Command : ICommand
     {
-        public const int TIMEOUT_MILlSECONDS = 10000;
+        public const int TIMEOUT_MILLISECONDS = 10000;
 
         public event CommandEventHandler CommandEvent;
 
@@ -76,7 +76,7 @@ namespace Mirorel.KC501.Studio.Core
             while (done < Parameter.Count)
             {
                 uint size = Math.Min(256, Parameter.Count - done);
-                var answer = Device.RPCFunc(Parameter.FuncLine, 14, CreateBlock(0x01, size, Parameter.Address + done, Parameter.BlockSize), -1, TIMEOUT_MILlSECONDS);
+                var answer = Device.RPCFunc(Parameter.FuncLine, 14, CreateBlock(0x01, size, Parameter.Address + done, Parameter.BlockSize), -1, TIMEOUT_MILLISECONDS);
                 if (answer == null || answer.Available < size)
                 {
                     string readFailedText = "read failed.";
@@ -97,7 +97,7 @@ namespace Mirorel.KC501.Studio.Core
             var end = FindFunction("END");
             if (end != null && end.start_line > 0)
             {
-                Device.RPCFunc(end.start_line, 14, CreateBlock((byte)op, 0, 0, 0), -1, TIMEOUT_MILlSECONDS);
+                Device.RPCFunc(end.start_line, 14, CreateBlock((byte)op, 0, 0, 0), -1, TIMEOUT_MILLISECONDS);
             }
             this.PostEnd(this.readError, this.readError == null ? Parameter.Content : null);
         }

@@ -12,7 +12,7 @@ namespace Mirorel.KC501.Studio.Core
     /// </summary>
     public class ICEditEEnNVRStateMachine:StateMachine<ICProcessParameter>
     {
-        public const Int32 TIMEOUT_MILlSECONDS = 60000;
+        public const Int32 TIMEOUT_MILLISECONDS = 60000;
 
         /// <div class="en">
 
@@ -62,7 +62,7 @@ namespace Mirorel.KC501.Studio.Core
                         this.SwitchState(STATE_END, new Exception(readFailedText), null);
                         return;
                     }
-                    ICReadState state = new ICReadState { Data = null, Progresss = 0, Parameter = message };
+                    ICReadState state = new ICReadState { Data = null, Progress = 0, Parameter = message };
 
                     // PDU layout: length byte (11, which excludes itself), function code, two
                     // 4-byte zero values, and one 2-byte zero value, for 12 bytes in all.
@@ -96,7 +96,7 @@ namespace Mirorel.KC501.Studio.Core
                     // Content must be allocated by the caller with at least Available bytes,
                     // otherwise Array.Copy throws.
                     Array.Copy(stateBuffer.Buffer, stateBuffer.Index, message.Content, 0, stateBuffer.Available);
-                    state.Progresss = 100;
+                    state.Progress = 100;
                     this.SwitchState(STATE_END, null, state);
                     break;
             }
@@ -125,7 +125,7 @@ namespace Mirorel.KC501.Studio.Core
             FunctionInfo bootFunc = message.Context.CurrentICScript.Functions.Where(func => func.name == "BOOT").FirstOrDefault();
             if (bootFunc != null && bootFunc.start_line > 0)
             {
-                stateBuffer = Device.RPCFunc(bootFunc.start_line, (UInt16)7 * 2, pdu, -1, TIMEOUT_MILlSECONDS);
+                stateBuffer = Device.RPCFunc(bootFunc.start_line, (UInt16)7 * 2, pdu, -1, TIMEOUT_MILLISECONDS);
                 // Only a status byte of exactly 1 counts as a BOOT failure; any other value goes
                 // on to INIT.
                 if (stateBuffer == null || stateBuffer.Buffer[stateBuffer.Index] == 1)
@@ -155,7 +155,7 @@ namespace Mirorel.KC501.Studio.Core
             FunctionInfo initFunc = message.Context.CurrentICScript.Functions.Where(func => func.name == "INIT").FirstOrDefault();
             if (initFunc != null)
             {
-                stateBuffer = Device.RPCFunc(initFunc.start_line, (UInt16)7 * 2, pdu, -1, TIMEOUT_MILlSECONDS);
+                stateBuffer = Device.RPCFunc(initFunc.start_line, (UInt16)7 * 2, pdu, -1, TIMEOUT_MILLISECONDS);
                 if (stateBuffer == null) return false;
                 return stateBuffer.Buffer[stateBuffer.Index] == 0;
             }

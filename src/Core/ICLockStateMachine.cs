@@ -14,7 +14,7 @@ namespace Mirorel.KC501.Studio.Core
 	{
 		public const Int32 STATE_SENDING = 2;
 		public const Int32 STATE_READING = 3;
-		public const Int32 TIMEOUT_MILlSECONDS = 50000;
+		public const Int32 TIMEOUT_MILLISECONDS = 50000;
 
 		/// <div class="en">
 
@@ -65,7 +65,7 @@ namespace Mirorel.KC501.Studio.Core
 				ICReadState iCReadState = new ICReadState
 				{
 					Data = null,
-					Progresss = 0,
+					Progress = 0,
 					Parameter = message
 				};
 				byte[] array = new byte[12];
@@ -92,7 +92,7 @@ namespace Mirorel.KC501.Studio.Core
 					return;
 				}
 				Array.Copy(stateBuffer.Buffer, stateBuffer.Index, message.Content, 0, stateBuffer.Available);
-				iCReadState.Progresss = 100;
+				iCReadState.Progress = 100;
 				// STATE_READING is reported before END runs; the result of END is ignored and the
 				// machine always finishes in STATE_END.
 				SwitchState(STATE_READING, null, iCReadState);
@@ -120,7 +120,7 @@ namespace Mirorel.KC501.Studio.Core
 			FunctionInfo functionInfo = message.Context.CurrentICScript.Functions.Where((FunctionInfo func) => func.name == "BOOT").FirstOrDefault();
 			if (functionInfo != null && functionInfo.start_line > 0)
 			{
-				// These calls use 60000 ms directly, not TIMEOUT_MILlSECONDS (50000), which goes
+				// These calls use 60000 ms directly, not TIMEOUT_MILLISECONDS (50000), which goes
 				// unused in this method.
 				stateBuffer = Device.RPCFunc(functionInfo.start_line, 14, array, -1, 60000);
 				if (stateBuffer == null || stateBuffer.Buffer[stateBuffer.Index] == 1)

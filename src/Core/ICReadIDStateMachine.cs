@@ -14,7 +14,7 @@ namespace Mirorel.KC501.Studio.Core
     {
         public const Int32 STATE_SENDING = 2;
         public const Int32 STATE_READING = 3;
-        public const Int32 TIMEOUT_MILlSECONDS = 60000;
+        public const Int32 TIMEOUT_MILLISECONDS = 60000;
 
         /// <div class="en">
 
@@ -64,7 +64,7 @@ namespace Mirorel.KC501.Studio.Core
                         this.SwitchState(StateMachine<ICProcessParameter>.STATE_END, new Exception(readFailedText), null);
                         return;
                     }
-                    ICReadState state = new ICReadState { Data = null, Progresss = 0, Parameter = message };
+                    ICReadState state = new ICReadState { Data = null, Progress = 0, Parameter = message };
 
                     Byte[] pdu = new byte[12];
                     Int32 index = 0;
@@ -79,7 +79,7 @@ namespace Mirorel.KC501.Studio.Core
                     Array.Copy(HelperRoutines.UShort2ByteArray(0), 0, pdu, index, 2);
                     index += 2;
                     StateBuffer stateBuffer = Device.RPCFunc(message.FuncLine,
-                        (UInt16)7 * 2, pdu, -1, TIMEOUT_MILlSECONDS);
+                        (UInt16)7 * 2, pdu, -1, TIMEOUT_MILLISECONDS);
                     state.Data = stateBuffer;
                     // A null reply or a single status byte of 1 both count as a failed read.
                     if (stateBuffer == null || (stateBuffer.Available == 1 && stateBuffer.Buffer[stateBuffer.Index] == 1))
@@ -95,7 +95,7 @@ namespace Mirorel.KC501.Studio.Core
                     // Copies every available byte from the reply offset, so Content must hold at
                     // least Available bytes.
                     Array.Copy(stateBuffer.Buffer, stateBuffer.Index, message.Content, 0, stateBuffer.Available);
-                    state.Progresss = 100;
+                    state.Progress = 100;
                     // The intermediate READING state is signalled before END runs, so observers
                     // see data before completion.
                     this.SwitchState(STATE_READING, null, state);
@@ -130,7 +130,7 @@ namespace Mirorel.KC501.Studio.Core
             FunctionInfo bootFunc = message.Context.CurrentICScript.Functions.Where(func => func.name == "BOOT").FirstOrDefault();
             if (bootFunc != null && bootFunc.start_line > 0)
             {
-                stateBuffer = Device.RPCFunc(bootFunc.start_line, (UInt16)7 * 2, pdu, -1, TIMEOUT_MILlSECONDS);
+                stateBuffer = Device.RPCFunc(bootFunc.start_line, (UInt16)7 * 2, pdu, -1, TIMEOUT_MILLISECONDS);
                 // Only a status of exactly 1 fails BOOT; any other byte continues to INIT.
                 if (stateBuffer == null || stateBuffer.Buffer[stateBuffer.Index] == 1)
                 {

@@ -10,7 +10,7 @@ namespace Mirorel.KC501.Studio.Core
         /// <summary>
         /// 15 minutes, to allow for long chip reads.
         /// </summary>
-        public const int TIMEOUT_MILlSECONDS = 15 * 60 * 1000;
+        public const int TIMEOUT_MILLISECONDS = 15 * 60 * 1000;
         public DeviceProxy Device
         {
             get;
@@ -48,7 +48,7 @@ namespace Mirorel.KC501.Studio.Core
                         ICReadState state = new ICReadState()
                         {
                             Data = null,
-                            Progresss = 0,
+                            Progress = 0,
                             Parameter = message
                         };
                         
@@ -72,7 +72,7 @@ namespace Mirorel.KC501.Studio.Core
                         Array.Copy(message.BlockSize.UShort2ByteArray(), 0, dwArgs, index, 2);
                         index += 2;
 
-                        StateBuffer rpcResult = Device.RPCFunc(message.FuncLine, 14, dwArgs, -1, TIMEOUT_MILlSECONDS);
+                        StateBuffer rpcResult = Device.RPCFunc(message.FuncLine, 14, dwArgs, -1, TIMEOUT_MILLISECONDS);
                         state.Data = rpcResult;
                         
                         // A reply of exactly one byte with the value 1 is treated as a failure
@@ -92,7 +92,7 @@ namespace Mirorel.KC501.Studio.Core
                         // error.
                         Array.Copy(rpcResult.Buffer, rpcResult.Index, message.Content, 0, rpcResult.Available);
 
-                        state.Progresss = 100;
+                        state.Progress = 100;
 
                         SwitchState(StateMachine<ICProcessParameter>.STATE_END, null,state);
                     }

@@ -1,7 +1,7 @@
 namespace Mirorel.KC501.Studio.Core
 {
 	/// <summary>
-	/// Progress payload handed to SwitchState; Progresss is 0 on failure and 100 after a successful
+	/// Progress payload handed to SwitchState; Progress is 0 on failure and 100 after a successful
 	/// copy.
 	/// </summary>
 	public class ICReadState
@@ -12,7 +12,7 @@ namespace Mirorel.KC501.Studio.Core
 			set;
 		}
 
-		public int Progresss
+		public int Progress
 		{
 			get;
 			set;

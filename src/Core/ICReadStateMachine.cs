@@ -16,7 +16,7 @@ namespace Mirorel.KC501.Studio.Core
         public const int STATE_SENDING = 2;
         public const int STATE_READING = 3;
 
-        public const int TIMEOUT_MILlSECONDS = 10000;
+        public const int TIMEOUT_MILLISECONDS = 10000;
 
         public DeviceProxy Device { get; private set; }
         private volatile uint currentAddr = 0;
@@ -51,7 +51,7 @@ namespace Mirorel.KC501.Studio.Core
                     var state = new ICReadState()
                     {
                         Data = null,
-                        Progresss = 0,
+                        Progress = 0,
                         Parameter = message
                     };
                     // Offset into message.Content where the next block lands. It also drives the
@@ -88,8 +88,8 @@ namespace Mirorel.KC501.Studio.Core
                             Array.Copy(message.Content, startIndex, sendBuffer, index, sendLen);
                         }
                         // Calls the script function at message.FuncLine and waits up to
-                        // TIMEOUT_MILlSECONDS for the answer.
-                        var buffer = Device.RPCFunc(message.FuncLine, 14, sendBuffer, -1, TIMEOUT_MILlSECONDS);
+                        // TIMEOUT_MILLISECONDS for the answer.
+                        var buffer = Device.RPCFunc(message.FuncLine, 14, sendBuffer, -1, TIMEOUT_MILLISECONDS);
                         state.Data = buffer;
                         // A null answer, or a single byte 0x01, is the device reporting failure.
                         // The partial state is still passed on so listeners can see the last
@@ -125,14 +125,14 @@ namespace Mirorel.KC501.Studio.Core
                         // Whole percent, truncated. After 2 of 3 blocks of a 600-byte read: 512 /
                         // 600 * 100 = 85.
                         this.currentProgress = (int)((double)startIndex / (double)message.Count * 100);
-                        state.Progresss = this.currentProgress;
+                        state.Progress = this.currentProgress;
                         SwitchState(STATE_READING, state: state);
                         // Only the last block reaches Count: END runs for ECU chips, and the machine
                         // moves to the end state with progress pinned at 100.
                         if (startIndex >= message.Count)
                         {
                             ExecuteEndFunction(message);
-                            state.Progresss = 100;
+                            state.Progress = 100;
                             SwitchState(StateMachine<ICProcessParameter>.STATE_END, state: state);
                         }
                     }
@@ -224,7 +224,7 @@ namespace Mirorel.KC501.Studio.Core
             {
 
                 // END is called with no payload buffer.
-                answer = Device.RPCFunc( func.start_line, 14, null, -1,TIMEOUT_MILlSECONDS);
+                answer = Device.RPCFunc( func.start_line, 14, null, -1,TIMEOUT_MILLISECONDS);
                 if (answer == null || answer.Buffer[answer.Index] == 0x01)
                 {
                     Localizer.Localize((m) => { sendFuncTip = m.Text("CallFuncFailedTip"); });

@@ -15,7 +15,7 @@ namespace Mirorel.KC501.Studio.Core
         public const int STATE_SENDING = 2;
         public const int STATE_READING = 3;
 
-        public const int TIMEOUT_MILlSECONDS = 10000;
+        public const int TIMEOUT_MILLISECONDS = 10000;
 
         public DeviceProxy Device { get; private set; }
         private volatile uint currentAddr = 0;
@@ -50,7 +50,7 @@ namespace Mirorel.KC501.Studio.Core
                     var state = new ICReadState()
                     {
                         Data = null,
-                        Progresss = 0,
+                        Progress = 0,
                         Parameter = message
                     };
                     int startIndex = 0;
@@ -80,7 +80,7 @@ namespace Mirorel.KC501.Studio.Core
                         {
                             Array.Copy(message.Content, startIndex, sendBuffer, index, sendLen);
                         }
-                        var buffer = Device.RPCFunc(message.FuncLine, 14, sendBuffer, -1, TIMEOUT_MILlSECONDS);
+                        var buffer = Device.RPCFunc(message.FuncLine, 14, sendBuffer, -1, TIMEOUT_MILLISECONDS);
                         state.Data = buffer;
                         // A lone 0x01 byte or a null answer means the device failed this block.
                         if (buffer == null || (buffer.Available == 1 && buffer.Buffer[buffer.Index] == 0x01))
@@ -111,13 +111,13 @@ namespace Mirorel.KC501.Studio.Core
                         // Truncated whole percent. After the first block of 300 bytes: 256 / 300 *
                         // 100 = 85.
                         this.currentProgress = (int)((double)startIndex / (double)message.Count * 100);
-                        state.Progresss = this.currentProgress;
+                        state.Progress = this.currentProgress;
                         SwitchState(STATE_READING, state: state);
                         // Only the final block gets here, and it ends the machine with progress
                         // set to 100.
                         if (startIndex >= message.Count)
                         {
-                            state.Progresss = 100;
+                            state.Progress = 100;
                             SwitchState(StateMachine<ICProcessParameter>.STATE_END, state: state);
                         }
                     }

@@ -15,7 +15,7 @@ namespace Mirorel.KC501.Studio.Core
         public const int STATE_SENDING = 2;
         public const int STATE_WRITING = 3;
 
-        public const int TIMEOUT_MILlSECONDS = 60000;
+        public const int TIMEOUT_MILLISECONDS = 60000;
 
         public DeviceProxy Device { get; private set; }
         private volatile uint currentAddr = 0;
@@ -86,7 +86,7 @@ namespace Mirorel.KC501.Studio.Core
                             Array.Copy(message.Content, startIndex, sendBuffer, index, sendLen);
                         }
                        
-                        var answer = Device.RPCFunc(message.FuncLine, 14, sendBuffer, -1, TIMEOUT_MILlSECONDS);
+                        var answer = Device.RPCFunc(message.FuncLine, 14, sendBuffer, -1, TIMEOUT_MILLISECONDS);
                         // Only a first byte of 0x01 marks failure here. There is no length check
                         // as in the reads.
                         if (answer == null || answer.Buffer[answer.Index] == 0x01)
@@ -142,7 +142,7 @@ namespace Mirorel.KC501.Studio.Core
             if (func !=null&& func.start_line > 0)
             {
               
-                answer = Device.RPCFunc(func.start_line,14,sendBuffer,-1, TIMEOUT_MILlSECONDS);
+                answer = Device.RPCFunc(func.start_line,14,sendBuffer,-1, TIMEOUT_MILLISECONDS);
                 if (answer == null||answer.Buffer[answer.Index] == 0x01)
                 {
                     Localizer.Localize((m) => { sendFuncTip = m.Text("CallFuncFailedTip"); });
@@ -164,7 +164,7 @@ namespace Mirorel.KC501.Studio.Core
             // false.
             if (func != null && func.start_line > 0)
             {
-                var answer1 = Device.RPCFunc(func.start_line, 14, sendBuffer, -1,  TIMEOUT_MILlSECONDS);
+                var answer1 = Device.RPCFunc(func.start_line, 14, sendBuffer, -1,  TIMEOUT_MILLISECONDS);
                 if (answer1 == null)
                 {
                     return false;
@@ -178,7 +178,7 @@ namespace Mirorel.KC501.Studio.Core
                     {
                         // WRITEINIT gets command byte 0x04 in the same otherwise zero header.
                         sendBuffer[1] = 0x04;
-                        answer = Device.RPCFunc(func.start_line, 14, sendBuffer, -1, TIMEOUT_MILlSECONDS);
+                        answer = Device.RPCFunc(func.start_line, 14, sendBuffer, -1, TIMEOUT_MILLISECONDS);
                         return answer == null ? false : answer.Buffer[answer.Index] == 0x00;
                     }
                    
