@@ -49,8 +49,7 @@ namespace Mirorel.KC501.Studio.Core
 
 		protected override void ProcessMessage(ICProcessParameter message)
 		{
-			Int32 currentState = CurrentState;
-			if (currentState == STATE_INITIAL)
+			if (CurrentState == STATE_INITIAL)
 			{
 				if (!ExecuteInitFunction(message))
 				{
@@ -62,59 +61,59 @@ namespace Mirorel.KC501.Studio.Core
 					SwitchState(STATE_END, new Exception(readFailedText), null);
 					return;
 				}
-				ICReadState iCReadState = new ICReadState
+				ICReadState state = new ICReadState
 				{
 					Data = null,
 					Progress = 0,
 					Parameter = message
 				};
-				byte[] array = new byte[12];
-				int num = 0;
-				array[num] = (byte)(array.Length - 1);
-				num++;
-				array[num] = 1;
-				num++;
-				Array.Copy(HelperRoutines.UInt2ByteArray(0u), 0, array, num, 4);
-				num += 4;
-				Array.Copy(HelperRoutines.UInt2ByteArray(0u), 0, array, num, 4);
-				num += 4;
-				Array.Copy(HelperRoutines.UShort2ByteArray(0), 0, array, num, 2);
-				num += 2;
-				StateBuffer stateBuffer = Device.RPCFunc(message.FuncLine, 14, array, -1, 50000);
-				iCReadState.Data = stateBuffer;
+				byte[] pdu = new byte[12];
+				int index = 0;
+				pdu[index] = (byte)(pdu.Length - 1);
+				index++;
+				pdu[index] = 1;
+				index++;
+				Array.Copy(HelperRoutines.UInt2ByteArray(0u), 0, pdu, index, 4);
+				index += 4;
+				Array.Copy(HelperRoutines.UInt2ByteArray(0u), 0, pdu, index, 4);
+				index += 4;
+				Array.Copy(HelperRoutines.UShort2ByteArray(0), 0, pdu, index, 2);
+				index += 2;
+				StateBuffer stateBuffer = Device.RPCFunc(message.FuncLine, 14, pdu, -1, TIMEOUT_MILLISECONDS);
+				state.Data = stateBuffer;
 				// A one-byte reply of 1 means the device reported failure; null means no reply
 				// arrived.
 				if (stateBuffer == null || (stateBuffer.Available == 1 && stateBuffer.Buffer[stateBuffer.Index] == 1))
 				{
 					// The exception has no message, unlike the localized failure in the other
 					// machines.
-					SwitchState(STATE_END, new Exception(), iCReadState);
+					SwitchState(STATE_END, new Exception(), state);
 					return;
 				}
 				Array.Copy(stateBuffer.Buffer, stateBuffer.Index, message.Content, 0, stateBuffer.Available);
-				iCReadState.Progress = 100;
+				state.Progress = 100;
 				// STATE_READING is reported before END runs; the result of END is ignored and the
 				// machine always finishes in STATE_END.
-				SwitchState(STATE_READING, null, iCReadState);
+				SwitchState(STATE_READING, null, state);
 				ExecuteEndFunction(message);
-				SwitchState(STATE_END, null, iCReadState);
+				SwitchState(STATE_END, null, state);
 			}
 		}
 
 		private bool ExecuteInitFunction(ICProcessParameter message)
 		{
-			byte[] array = new byte[12];
-			int num = 0;
-			array[num] = (byte)(array.Length - 1);
-			num++;
-			array[num] = 4;
-			num++;
-			Array.Copy(HelperRoutines.UInt2ByteArray(0u), 0, array, num, 4);
-			num += 4;
-			Array.Copy(HelperRoutines.UInt2ByteArray(0u), 0, array, num, 4);
-			num += 4;
-			Array.Copy(HelperRoutines.UShort2ByteArray(0), 0, array, num, 2);
-			num += 2;
+			byte[] pdu = new byte[12];
+			int index = 0;
+			pdu[index] = (byte)(pdu.Length - 1);
+			index++;
+			pdu[index] = 4;
+			index++;
+			Array.Copy(HelperRoutines.UInt2ByteArray(0u), 0, pdu, index, 4);
+			index += 4;
+			Array.Copy(HelperRoutines.UInt2ByteArray(0u), 0, pdu, index, 4);
+			index += 4;
+			Array.Copy(HelperRoutines.UShort2ByteArray(0), 0, pdu, index, 2);
+			index += 2;
 			StateBuffer stateBuffer = null;
 			string text = "";
 			FunctionInfo functionInfo = message.Context.CurrentICScript.Functions.Where((FunctionInfo func) => func.name == "BOOT").FirstOrDefault();
@@ -122,7 +121,7 @@ namespace Mirorel.KC501.Studio.Core
 			{
 				// These calls use 60000 ms directly, not TIMEOUT_MILLISECONDS (50000), which goes
 				// unused in this method.
-				stateBuffer = Device.RPCFunc(functionInfo.start_line, 14, array, -1, 60000);
+				stateBuffer = Device.RPCFunc(functionInfo.start_line, 14, pdu, -1, 60000);
 				if (stateBuffer == null || stateBuffer.Buffer[stateBuffer.Index] == 1)
 				{
 					Localizer.Localize(delegate(ILocalizationManager m)
@@ -149,7 +148,7 @@ namespace Mirorel.KC501.Studio.Core
 			functionInfo = message.Context.CurrentICScript.Functions.Where((FunctionInfo func) => func.name == "INIT").FirstOrDefault();
 			if (functionInfo != null)
 			{
-				stateBuffer = Device.RPCFunc(functionInfo.start_line, 14, array, -1, 60000);
+				stateBuffer = Device.RPCFunc(functionInfo.start_line, 14, pdu, -1, 60000);
 				if (stateBuffer == null)
 				{
 					return false;
