@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Mirorel.Enterprise;
 using Mirorel.KC501.Studio.Script;
+using Mirorel.KC501.Studio.Protocols;
 
 namespace Mirorel.KC501.Studio.Core
 {
@@ -51,7 +52,7 @@ namespace Mirorel.KC501.Studio.Core
             var boot = FindFunction("BOOT");
             if (boot != null && boot.start_line > 0)
             {
-                var answer = Device.RPCFunc(boot.start_line, 14, CreateBlock(command, 0, 0, 0), -1, 60000);
+                var answer = Device.RPCFunc(boot.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, CreateBlock(command, 0, 0, 0), -1, 60000);
                 if (answer == null || answer.Buffer[answer.Index] == 0x01)
                 {
                     return false;
@@ -76,7 +77,7 @@ namespace Mirorel.KC501.Studio.Core
             while (done < Parameter.Count)
             {
                 uint size = Math.Min(256, Parameter.Count - done);
-                var answer = Device.RPCFunc(Parameter.FuncLine, 14, CreateBlock(0x01, size, Parameter.Address + done, Parameter.BlockSize), -1, TIMEOUT_MILLISECONDS);
+                var answer = Device.RPCFunc(Parameter.FuncLine, KC501Message.RPC_IC_SCRIPT_FUNC, CreateBlock(0x01, size, Parameter.Address + done, Parameter.BlockSize), -1, TIMEOUT_MILLISECONDS);
                 if (answer == null || answer.Available < size)
                 {
                     string readFailedText = "read failed.";
@@ -97,7 +98,7 @@ namespace Mirorel.KC501.Studio.Core
             var end = FindFunction("END");
             if (end != null && end.start_line > 0)
             {
-                Device.RPCFunc(end.start_line, 14, CreateBlock((byte)op, 0, 0, 0), -1, TIMEOUT_MILLISECONDS);
+                Device.RPCFunc(end.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, CreateBlock((byte)op, 0, 0, 0), -1, TIMEOUT_MILLISECONDS);
             }
             this.PostEnd(this.readError, this.readError == null ? Parameter.Content : null);
         }
@@ -117,7 +118,7 @@ namespace Mirorel.KC501.Studio.Core
             {
                 return false;
             }
-            var answer = Device.RPCFunc(func.start_line, 14, CreateBlock(command, 0, 0, 0), -1, timeout);
+            var answer = Device.RPCFunc(func.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, CreateBlock(command, 0, 0, 0), -1, timeout);
             return answer != null && answer.Buffer[answer.Index] == 0x00;
         }
 

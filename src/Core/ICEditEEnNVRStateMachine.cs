@@ -3,6 +3,7 @@ using System.Linq;
 using Mirorel.Enterprise;
 using Mirorel.Enterprise.Localization;
 using Mirorel.KC501.Studio.Script;
+using Mirorel.KC501.Studio.Protocols;
 
 namespace Mirorel.KC501.Studio.Core
 {
@@ -79,7 +80,7 @@ namespace Mirorel.KC501.Studio.Core
                     Array.Copy(HelperRoutines.UShort2ByteArray(0), 0, pdu, index, 2);
                     index += 2;
                     StateBuffer stateBuffer = Device.RPCFunc(message.FuncLine,
-                        (UInt16)7 * 2, pdu, -1, 60000);
+                        KC501Message.RPC_IC_SCRIPT_FUNC, pdu, -1, TIMEOUT_MILLISECONDS);
                     state.Data = stateBuffer;
                     // A one-byte reply equal to 1 marks failure; longer replies are treated as
                     // data.
@@ -125,7 +126,7 @@ namespace Mirorel.KC501.Studio.Core
             FunctionInfo bootFunc = message.Context.CurrentICScript.Functions.Where(func => func.name == "BOOT").FirstOrDefault();
             if (bootFunc != null && bootFunc.start_line > 0)
             {
-                stateBuffer = Device.RPCFunc(bootFunc.start_line, (UInt16)7 * 2, pdu, -1, TIMEOUT_MILLISECONDS);
+                stateBuffer = Device.RPCFunc(bootFunc.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, pdu, -1, TIMEOUT_MILLISECONDS);
                 // Only a status byte of exactly 1 counts as a BOOT failure; any other value goes
                 // on to INIT.
                 if (stateBuffer == null || stateBuffer.Buffer[stateBuffer.Index] == 1)
@@ -155,7 +156,7 @@ namespace Mirorel.KC501.Studio.Core
             FunctionInfo initFunc = message.Context.CurrentICScript.Functions.Where(func => func.name == "INIT").FirstOrDefault();
             if (initFunc != null)
             {
-                stateBuffer = Device.RPCFunc(initFunc.start_line, (UInt16)7 * 2, pdu, -1, TIMEOUT_MILLISECONDS);
+                stateBuffer = Device.RPCFunc(initFunc.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, pdu, -1, TIMEOUT_MILLISECONDS);
                 if (stateBuffer == null) return false;
                 return stateBuffer.Buffer[stateBuffer.Index] == 0;
             }

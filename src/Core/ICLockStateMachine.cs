@@ -4,6 +4,7 @@ using Mirorel.Enterprise;
 using Mirorel.Enterprise.Localization;
 using Mirorel.KC501.Studio.Core;
 using Mirorel.KC501.Studio.Script;
+using Mirorel.KC501.Studio.Protocols;
 namespace Mirorel.KC501.Studio.Core
 {
 	/// <summary>
@@ -79,7 +80,7 @@ namespace Mirorel.KC501.Studio.Core
 				index += 4;
 				Array.Copy(HelperRoutines.UShort2ByteArray(0), 0, pdu, index, 2);
 				index += 2;
-				StateBuffer stateBuffer = Device.RPCFunc(message.FuncLine, 14, pdu, -1, TIMEOUT_MILLISECONDS);
+				StateBuffer stateBuffer = Device.RPCFunc(message.FuncLine, KC501Message.RPC_IC_SCRIPT_FUNC, pdu, -1, TIMEOUT_MILLISECONDS);
 				state.Data = stateBuffer;
 				// A one-byte reply of 1 means the device reported failure; null means no reply
 				// arrived.
@@ -121,7 +122,7 @@ namespace Mirorel.KC501.Studio.Core
 			{
 				// These calls use 60000 ms directly, not TIMEOUT_MILLISECONDS (50000), which goes
 				// unused in this method.
-				stateBuffer = Device.RPCFunc(functionInfo.start_line, 14, pdu, -1, 60000);
+				stateBuffer = Device.RPCFunc(functionInfo.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, pdu, -1, 60000);
 				if (stateBuffer == null || stateBuffer.Buffer[stateBuffer.Index] == 1)
 				{
 					Localizer.Localize(delegate(ILocalizationManager m)
@@ -148,7 +149,7 @@ namespace Mirorel.KC501.Studio.Core
 			functionInfo = message.Context.CurrentICScript.Functions.Where((FunctionInfo func) => func.name == "INIT").FirstOrDefault();
 			if (functionInfo != null)
 			{
-				stateBuffer = Device.RPCFunc(functionInfo.start_line, 14, pdu, -1, 60000);
+				stateBuffer = Device.RPCFunc(functionInfo.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, pdu, -1, 60000);
 				if (stateBuffer == null)
 				{
 					return false;
@@ -174,7 +175,7 @@ namespace Mirorel.KC501.Studio.Core
 			if (functionInfo != null && functionInfo.start_line > 0)
 			{
 				// END is called with no PDU and a 10 s timeout.
-				stateBuffer = Device.RPCFunc(functionInfo.start_line, 14, null, -1, 10000);
+				stateBuffer = Device.RPCFunc(functionInfo.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, null, -1, 10000);
 				if (stateBuffer == null || stateBuffer.Buffer[stateBuffer.Index] == 1)
 				{
 					Localizer.Localize(delegate(ILocalizationManager m)

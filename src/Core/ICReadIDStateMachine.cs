@@ -3,6 +3,7 @@ using System.Linq;
 using Mirorel.Enterprise;
 using Mirorel.Enterprise.Localization;
 using Mirorel.KC501.Studio.Script;
+using Mirorel.KC501.Studio.Protocols;
 
 namespace Mirorel.KC501.Studio.Core
 {
@@ -79,7 +80,7 @@ namespace Mirorel.KC501.Studio.Core
                     Array.Copy(HelperRoutines.UShort2ByteArray(0), 0, pdu, index, 2);
                     index += 2;
                     StateBuffer stateBuffer = Device.RPCFunc(message.FuncLine,
-                        (UInt16)7 * 2, pdu, -1, TIMEOUT_MILLISECONDS);
+                        KC501Message.RPC_IC_SCRIPT_FUNC, pdu, -1, TIMEOUT_MILLISECONDS);
                     state.Data = stateBuffer;
                     // A null reply or a single status byte of 1 both count as a failed read.
                     if (stateBuffer == null || (stateBuffer.Available == 1 && stateBuffer.Buffer[stateBuffer.Index] == 1))
@@ -130,7 +131,7 @@ namespace Mirorel.KC501.Studio.Core
             FunctionInfo bootFunc = message.Context.CurrentICScript.Functions.Where(func => func.name == "BOOT").FirstOrDefault();
             if (bootFunc != null && bootFunc.start_line > 0)
             {
-                stateBuffer = Device.RPCFunc(bootFunc.start_line, (UInt16)7 * 2, pdu, -1, TIMEOUT_MILLISECONDS);
+                stateBuffer = Device.RPCFunc(bootFunc.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, pdu, -1, TIMEOUT_MILLISECONDS);
                 // Only a status of exactly 1 fails BOOT; any other byte continues to INIT.
                 if (stateBuffer == null || stateBuffer.Buffer[stateBuffer.Index] == 1)
                 {
@@ -160,7 +161,7 @@ namespace Mirorel.KC501.Studio.Core
             if (initFunc != null)
             {
                 // INIT has a 20 s timeout here, shorter than the 60 s used for BOOT and the read.
-                stateBuffer = Device.RPCFunc(initFunc.start_line, (UInt16)7 * 2, pdu, -1, 20000);
+                stateBuffer = Device.RPCFunc(initFunc.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, pdu, -1, 20000);
                 if (stateBuffer == null) return false;
                 return stateBuffer.Buffer[stateBuffer.Index] == 0;
             }
@@ -180,7 +181,7 @@ namespace Mirorel.KC501.Studio.Core
             FunctionInfo endFunc = message.Context.CurrentICScript.Functions.Where(func => func.name == "END").FirstOrDefault();
             if (endFunc != null && endFunc.start_line > 0)
             {
-                stateBuffer = Device.RPCFunc(endFunc.start_line, (UInt16)7 * 2, null, -1, 10000);
+                stateBuffer = Device.RPCFunc(endFunc.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, null, -1, 10000);
                 if (stateBuffer == null || stateBuffer.Buffer[stateBuffer.Index] == 1)
                 {
                     Localizer.Localize(m =>

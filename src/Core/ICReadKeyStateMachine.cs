@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Mirorel.KC501.Studio.Script;
 using Mirorel.Enterprise;
+using Mirorel.KC501.Studio.Protocols;
 
 namespace Mirorel.KC501.Studio.Core
 {
@@ -61,7 +62,7 @@ namespace Mirorel.KC501.Studio.Core
                         index++;
                         // Subfunction 1 performs the read. ExecuteInitFunction uses subfunction 4
                         // for the boot step.
-                        dwArgs[index] = (byte)1;
+                        dwArgs[index] = 1;
                         index++;
                         Array.Copy(message.Count.UInt2ByteArray(true), 0, dwArgs, index, 4);
                         index += 4;
@@ -72,7 +73,7 @@ namespace Mirorel.KC501.Studio.Core
                         Array.Copy(message.BlockSize.UShort2ByteArray(), 0, dwArgs, index, 2);
                         index += 2;
 
-                        StateBuffer rpcResult = Device.RPCFunc(message.FuncLine, 14, dwArgs, -1, TIMEOUT_MILLISECONDS);
+                        StateBuffer rpcResult = Device.RPCFunc(message.FuncLine, KC501Message.RPC_IC_SCRIPT_FUNC, dwArgs, -1, TIMEOUT_MILLISECONDS);
                         state.Data = rpcResult;
                         
                         // A reply of exactly one byte with the value 1 is treated as a failure
@@ -110,7 +111,7 @@ namespace Mirorel.KC501.Studio.Core
             int index = 0;
             dwArgs[index] = (byte)(dwArgs.Length - 1);
             index++;
-            dwArgs[index] = (byte)4;//read init subfunction
+            dwArgs[index] = 4;//read init subfunction
             index++;
             Array.Copy(((uint)0).UInt2ByteArray(true), 0, dwArgs, index, 4);
             index += 4;
@@ -123,11 +124,11 @@ namespace Mirorel.KC501.Studio.Core
 
             string message_str="";
             StateBuffer result = null;
-            var initfunc = message.Context.CurrentICScript.Functions.Where(func => func.name == "BOOT").FirstOrDefault();
+            var bootFunc = message.Context.CurrentICScript.Functions.Where(func => func.name == "BOOT").FirstOrDefault();
 
-            if (initfunc != null && initfunc.start_line > 0)
+            if (bootFunc != null && bootFunc.start_line > 0)
             {
-                result = Device.RPCFunc(initfunc.start_line, 14, dwArgs, -1, 60 * 1000);
+                result = Device.RPCFunc(bootFunc.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, dwArgs, -1, 60 * 1000);
                 // Unlike the read path, any reply whose first byte is 1 counts as a failure,
                 // whatever its length.
                 if (result == null || result.Buffer[result.Index] == 1)

@@ -3,6 +3,7 @@ using System.Linq;
 using Mirorel.Enterprise;
 using Mirorel.Enterprise.Localization;
 using Mirorel.KC501.Studio.Script;
+using Mirorel.KC501.Studio.Protocols;
 
 namespace Mirorel.KC501.Studio.Core
 {
@@ -89,7 +90,7 @@ namespace Mirorel.KC501.Studio.Core
                         }
                         // Calls the script function at message.FuncLine and waits up to
                         // TIMEOUT_MILLISECONDS for the answer.
-                        var buffer = Device.RPCFunc(message.FuncLine, 14, sendBuffer, -1, TIMEOUT_MILLISECONDS);
+                        var buffer = Device.RPCFunc(message.FuncLine, KC501Message.RPC_IC_SCRIPT_FUNC, sendBuffer, -1, TIMEOUT_MILLISECONDS);
                         state.Data = buffer;
                         // A null answer, or a single byte 0x01, is the device reporting failure.
                         // The partial state is still passed on so listeners can see the last
@@ -160,7 +161,7 @@ namespace Mirorel.KC501.Studio.Core
             index += 4;
             Array.Copy(HelperRoutines.UInt2ByteArray(0), 0, sendBuffer, index, 4);
             index += 4;
-            Array.Copy(HelperRoutines.UShort2ByteArray((ushort)0), 0, sendBuffer, index, 2);
+            Array.Copy(HelperRoutines.UShort2ByteArray(0), 0, sendBuffer, index, 2);
             index += 2;
             StateBuffer answer = null;
             string sendFuncTip = "";
@@ -170,7 +171,7 @@ namespace Mirorel.KC501.Studio.Core
             {
 
                 // BOOT gets up to 60 seconds, longer than any other call here.
-                answer = Device.RPCFunc(func.start_line, 14, sendBuffer, -1,60000);
+                answer = Device.RPCFunc(func.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, sendBuffer, -1,60000);
                 if (answer == null || answer.Buffer[answer.Index] == 0x01)
                 {
                     Localizer.Localize((m) => { sendFuncTip = m.Text("CallFuncFailedTip"); });
@@ -192,7 +193,7 @@ namespace Mirorel.KC501.Studio.Core
                  .FirstOrDefault();
             if (func != null)
             {
-                answer = Device.RPCFunc(func.start_line, 14, sendBuffer, -1, 20000);
+                answer = Device.RPCFunc(func.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, sendBuffer, -1, 20000);
                 if (answer == null)
                 {
                     return false;
@@ -224,7 +225,7 @@ namespace Mirorel.KC501.Studio.Core
             {
 
                 // END is called with no payload buffer.
-                answer = Device.RPCFunc( func.start_line, 14, null, -1,TIMEOUT_MILLISECONDS);
+                answer = Device.RPCFunc( func.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, null, -1,TIMEOUT_MILLISECONDS);
                 if (answer == null || answer.Buffer[answer.Index] == 0x01)
                 {
                     Localizer.Localize((m) => { sendFuncTip = m.Text("CallFuncFailedTip"); });

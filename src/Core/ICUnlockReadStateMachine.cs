@@ -3,6 +3,7 @@ using System.Linq;
 using Mirorel.Enterprise;
 using Mirorel.Enterprise.Localization;
 using Mirorel.KC501.Studio.Script;
+using Mirorel.KC501.Studio.Protocols;
 
 namespace Mirorel.KC501.Studio.Core
 {
@@ -80,7 +81,7 @@ namespace Mirorel.KC501.Studio.Core
                         {
                             Array.Copy(message.Content, startIndex, sendBuffer, index, sendLen);
                         }
-                        var buffer = Device.RPCFunc(message.FuncLine, 14, sendBuffer, -1, TIMEOUT_MILLISECONDS);
+                        var buffer = Device.RPCFunc(message.FuncLine, KC501Message.RPC_IC_SCRIPT_FUNC, sendBuffer, -1, TIMEOUT_MILLISECONDS);
                         state.Data = buffer;
                         // A lone 0x01 byte or a null answer means the device failed this block.
                         if (buffer == null || (buffer.Available == 1 && buffer.Buffer[buffer.Index] == 0x01))
@@ -140,7 +141,7 @@ namespace Mirorel.KC501.Studio.Core
             index += 4;
             Array.Copy(HelperRoutines.UInt2ByteArray(0), 0, sendBuffer, index, 4);
             index += 4;
-            Array.Copy(HelperRoutines.UShort2ByteArray((ushort)0), 0, sendBuffer, index, 2);
+            Array.Copy(HelperRoutines.UShort2ByteArray(0), 0, sendBuffer, index, 2);
             index += 2;
             StateBuffer answer = null;
             string sendFuncTip = "";
@@ -151,7 +152,7 @@ namespace Mirorel.KC501.Studio.Core
 
                 // BOOT is optional. When it is present, an answer of 0x01 or none fails the whole
                 // init.
-                answer = Device.RPCFunc(func.start_line, 14, sendBuffer, -1, 60000);
+                answer = Device.RPCFunc(func.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, sendBuffer, -1, 60000);
                 if (answer == null || answer.Buffer[answer.Index] == 0x01)
                 {
                     Localizer.Localize((m) => { sendFuncTip = m.Text("CallFuncFailedTip"); });
@@ -173,7 +174,7 @@ namespace Mirorel.KC501.Studio.Core
                  .FirstOrDefault();
             if (func != null)
             {
-                answer = Device.RPCFunc(func.start_line, 14, sendBuffer, -1, 20000);
+                answer = Device.RPCFunc(func.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, sendBuffer, -1, 20000);
                 if (answer == null)
                 {
                     return false;

@@ -3,6 +3,7 @@ using System.Linq;
 using Mirorel.Enterprise;
 using Mirorel.Enterprise.Localization;
 using Mirorel.KC501.Studio.Script;
+using Mirorel.KC501.Studio.Protocols;
 
 namespace Mirorel.KC501.Studio.Core
 {
@@ -86,7 +87,7 @@ namespace Mirorel.KC501.Studio.Core
                             Array.Copy(message.Content, startIndex, sendBuffer, index, sendLen);
                         }
                        
-                        var answer = Device.RPCFunc(message.FuncLine, 14, sendBuffer, -1, TIMEOUT_MILLISECONDS);
+                        var answer = Device.RPCFunc(message.FuncLine, KC501Message.RPC_IC_SCRIPT_FUNC, sendBuffer, -1, TIMEOUT_MILLISECONDS);
                         // Only a first byte of 0x01 marks failure here. There is no length check
                         // as in the reads.
                         if (answer == null || answer.Buffer[answer.Index] == 0x01)
@@ -133,7 +134,7 @@ namespace Mirorel.KC501.Studio.Core
             index += 4;
             Array.Copy(HelperRoutines.UInt2ByteArray(0), 0, sendBuffer, index, 4);
             index += 4;
-            Array.Copy(HelperRoutines.UShort2ByteArray((ushort)0), 0, sendBuffer, index, 2);
+            Array.Copy(HelperRoutines.UShort2ByteArray(0), 0, sendBuffer, index, 2);
             index += 2;
             StateBuffer answer = null;
             string sendFuncTip = "";
@@ -142,7 +143,7 @@ namespace Mirorel.KC501.Studio.Core
             if (func !=null&& func.start_line > 0)
             {
               
-                answer = Device.RPCFunc(func.start_line,14,sendBuffer,-1, TIMEOUT_MILLISECONDS);
+                answer = Device.RPCFunc(func.start_line,KC501Message.RPC_IC_SCRIPT_FUNC,sendBuffer,-1, TIMEOUT_MILLISECONDS);
                 if (answer == null||answer.Buffer[answer.Index] == 0x01)
                 {
                     Localizer.Localize((m) => { sendFuncTip = m.Text("CallFuncFailedTip"); });
@@ -164,13 +165,13 @@ namespace Mirorel.KC501.Studio.Core
             // false.
             if (func != null && func.start_line > 0)
             {
-                var answer1 = Device.RPCFunc(func.start_line, 14, sendBuffer, -1,  TIMEOUT_MILLISECONDS);
-                if (answer1 == null)
+                answer = Device.RPCFunc(func.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, sendBuffer, -1,  TIMEOUT_MILLISECONDS);
+                if (answer == null)
                 {
                     return false;
                 }
 
-                if (answer1.Buffer[answer1.Index] == 0x00)
+                if (answer.Buffer[answer.Index] == 0x00)
                 {
                     func = message.Context.CurrentICScript.Functions.Where(f => f.name == "WRITEINIT")
                     .FirstOrDefault();
@@ -178,7 +179,7 @@ namespace Mirorel.KC501.Studio.Core
                     {
                         // WRITEINIT gets command byte 0x04 in the same otherwise zero header.
                         sendBuffer[1] = 0x04;
-                        answer = Device.RPCFunc(func.start_line, 14, sendBuffer, -1, TIMEOUT_MILLISECONDS);
+                        answer = Device.RPCFunc(func.start_line, KC501Message.RPC_IC_SCRIPT_FUNC, sendBuffer, -1, TIMEOUT_MILLISECONDS);
                         return answer == null ? false : answer.Buffer[answer.Index] == 0x00;
                     }
                    
