@@ -206,23 +206,23 @@ namespace Mirorel.KC501.Studio.Core
         {
             switch (message.Header.ID)
             {
-                case 0:
+                case KC501Message.MSGID_HANDSHAKE:
                     {
                         ProcessHandshake(message);
                         break;
                     }
-                case 1:
+                case KC501Message.MSGID_DOWNLOAD:
                     {
                         ProcessDownload(message);
                         break;
                     }
-                case 2:
+                case KC501Message.MSGID_RPC:
                     {
                         ProcessRPC(message);
                         break;
                     }
-                case 0x1F:
-                case 0x03:
+                case KC501Message.MSGID_REPLY:
+                case KC501Message.MSGID_JUMP:
                     {
                         ProcessReply(message);
                         break;
@@ -332,7 +332,7 @@ namespace Mirorel.KC501.Studio.Core
                     data = data,
                     Header = new KC501MessageHeader()
                     {
-                        ID = 2,
+                        ID = KC501Message.MSGID_RPC,
                         MajorVersion = 0,
                         MinorVersion = 1,
                         Splited = false,
@@ -344,21 +344,21 @@ namespace Mirorel.KC501.Studio.Core
                 {
                     // Ceiling division: resultSize 1200 gives count 3, with chunks of 506, 506 and
                     // 188 bytes.
-                    int count = resultSize / 506;
-                    count += resultSize % 506 > 0 ? 1 : 0;
+                    int count = resultSize / KC501Message.MAX_DATA_SIZE_NOSPLITED;
+                    count += resultSize % KC501Message.MAX_DATA_SIZE_NOSPLITED > 0 ? 1 : 0;
                     byte[] buffer = new byte[resultSize];
                     // Follow-up request is 0xFFE0 followed by the 4-byte length of the chunk
                     // wanted.
                     data = new byte[6];
                     for (int i = 0; i < count; i++)
                     {
-                        int curcount = 506;
+                        int curcount = KC501Message.MAX_DATA_SIZE_NOSPLITED;
                         if (i == count - 1)
                         {
-                            curcount = (resultSize - 506 * i);
+                            curcount = (resultSize - KC501Message.MAX_DATA_SIZE_NOSPLITED * i);
                         }
                         index = 0;
-                        Array.Copy(HelperRoutines.UShort2ByteArray(0xFFE0), 0, data, index, 2);
+                        Array.Copy(HelperRoutines.UShort2ByteArray(KC501Message.RPC_FETCH_RESULT), 0, data, index, 2);
                         index += 2;
                         Array.Copy(HelperRoutines.Int2ByteArray(curcount), 0, data, index, 4);
                         result = SendRequest(new KC501Message()
@@ -366,7 +366,7 @@ namespace Mirorel.KC501.Studio.Core
                             data = data,
                             Header = new KC501MessageHeader()
                             {
-                                ID = 2,
+                                ID = KC501Message.MSGID_RPC,
                                 MajorVersion = 0,
                                 MinorVersion = 1,
                                 Splited = false,
@@ -379,7 +379,7 @@ namespace Mirorel.KC501.Studio.Core
                         }
                         // Copies the reply's Available bytes into the chunk slot, so the device
                         // must return no more than curcount bytes or the copy overruns the buffer.
-                        Array.Copy(result.Buffer, result.Index, buffer, i * 506, result.Available);
+                        Array.Copy(result.Buffer, result.Index, buffer, i * KC501Message.MAX_DATA_SIZE_NOSPLITED, result.Available);
                     }
                     // A null here means a chunk timed out and is returned as null, so a partial
                     // read is never handed back.
@@ -416,12 +416,12 @@ namespace Mirorel.KC501.Studio.Core
                 int conteach = 0;
                 // The 6 and 1 count frame overhead and the dataType byte; for example, 400 data
                 // bytes without a version total 407 and go in a single frame.
-                if (6 + (ver > -1 ? 2 : 0) + data.Length + 1 >= 512)
+                if (6 + (ver > -1 ? 2 : 0) + data.Length + 1 >= KC501MessageHeader.PACKAGE_MAX_SIZE)
                 {
                     // With ver, the chunk size is 502 - 2 - 1 = 499, rounded down to 496 so every
                     // chunk except the last is 4-byte aligned; without ver it is 501 rounded to
                     // 500.
-                    conteach = 502 - ((ver > -1 ? 2 : 0)) - 1;
+                    conteach = KC501Message.MAX_DATA_SIZE_SPLITED - ((ver > -1 ? 2 : 0)) - 1;
                     conteach -= conteach % 4;
                     // countelm is a ushort, so data above about 32 MB would wrap the block count.
                     countelm = (ushort)(data.Length / conteach);
@@ -450,7 +450,7 @@ namespace Mirorel.KC501.Studio.Core
                         data = bytes,
                         Header = new KC501MessageHeader()
                         {
-                            ID = 1,
+                            ID = KC501Message.MSGID_DOWNLOAD,
                             MajorVersion = 0,
                             MinorVersion = 1,
                             Splited = false,
@@ -497,7 +497,7 @@ namespace Mirorel.KC501.Studio.Core
                         data = bytes,
                         Header = new KC501MessageHeader()
                         {
-                            ID = 1,
+                            ID = KC501Message.MSGID_DOWNLOAD,
                             MajorVersion = 0,
                             MinorVersion = 1,
                             Splited = true,
@@ -559,7 +559,7 @@ namespace Mirorel.KC501.Studio.Core
                     data = data,
                     Header = new KC501MessageHeader()
                     {
-                        ID = 2,
+                        ID = KC501Message.MSGID_RPC,
                         MajorVersion = 0,
                         MinorVersion = 1,
                         Splited = false,
@@ -569,19 +569,19 @@ namespace Mirorel.KC501.Studio.Core
 
                 if (result != null && resultSize > 0)
                 {
-                    int count = resultSize / 506;
-                    count += resultSize % 506 > 0 ? 1 : 0;
+                    int count = resultSize / KC501Message.MAX_DATA_SIZE_NOSPLITED;
+                    count += resultSize % KC501Message.MAX_DATA_SIZE_NOSPLITED > 0 ? 1 : 0;
                     byte[] buffer = new byte[resultSize];
                     data = new byte[6];
                     for (int i = 0; i < count; i++)
                     {
-                        int curcount = 506;
+                        int curcount = KC501Message.MAX_DATA_SIZE_NOSPLITED;
                         if (i == count - 1)
                         {
-                            curcount = (resultSize - 506 * i);
+                            curcount = (resultSize - KC501Message.MAX_DATA_SIZE_NOSPLITED * i);
                         }
                         index = 0;
-                        Array.Copy(HelperRoutines.UShort2ByteArray(0xFFE0), 0, data, index, 2);
+                        Array.Copy(HelperRoutines.UShort2ByteArray(KC501Message.RPC_FETCH_RESULT), 0, data, index, 2);
                         index += 2;
                         Array.Copy(HelperRoutines.Int2ByteArray(curcount), 0, data, index, 4);
                         result = SendRequest(new KC501Message()
@@ -589,7 +589,7 @@ namespace Mirorel.KC501.Studio.Core
                             data = data,
                             Header = new KC501MessageHeader()
                             {
-                                ID = 2,
+                                ID = KC501Message.MSGID_RPC,
                                 MajorVersion = 0,
                                 MinorVersion = 1,
                                 Splited = false,
@@ -600,7 +600,7 @@ namespace Mirorel.KC501.Studio.Core
                         {
                             break;
                         }
-                        Array.Copy(result.Buffer, result.Index, buffer, i * 506, result.Available);
+                        Array.Copy(result.Buffer, result.Index, buffer, i * KC501Message.MAX_DATA_SIZE_NOSPLITED, result.Available);
                     }
                     if (result != null)
                     {
@@ -629,7 +629,7 @@ namespace Mirorel.KC501.Studio.Core
             {
                 byte rno = NextNo;
                 var data = new byte[6];
-                var typeBuffer = HelperRoutines.UShort2ByteArray(0xFFE1);
+                var typeBuffer = HelperRoutines.UShort2ByteArray(KC501Message.RPC_FETCH_SIZE);
                 int index = 0;
                 Array.Copy(typeBuffer, 0, data, index, 2);
                 index += 2;
@@ -641,7 +641,7 @@ namespace Mirorel.KC501.Studio.Core
                     data = data,
                     Header = new KC501MessageHeader()
                     {
-                        ID = 2,
+                        ID = KC501Message.MSGID_RPC,
                         MajorVersion = 0,
                         MinorVersion = 1,
                         Splited = false,
@@ -671,7 +671,7 @@ namespace Mirorel.KC501.Studio.Core
                     data = data,
                     Header = new KC501MessageHeader()
                     {
-                        ID = 3,
+                        ID = KC501Message.MSGID_JUMP,
                         MajorVersion = 0,
                         MinorVersion = 1,
                         Splited = false,
@@ -698,7 +698,7 @@ namespace Mirorel.KC501.Studio.Core
                     data = data,
                     Header = new KC501MessageHeader()
                     {
-                        ID = 4,
+                        ID = KC501Message.MSGID_QUERY_MODE,
                         MajorVersion = 0,
                         MinorVersion = 1,
                         Splited = false,
@@ -729,7 +729,7 @@ namespace Mirorel.KC501.Studio.Core
                     data = data,
                     Header = new KC501MessageHeader()
                     {
-                        ID = 4,
+                        ID = KC501Message.MSGID_QUERY_MODE,
                         MajorVersion = 0,
                         MinorVersion = 1,
                         Splited = false,
@@ -810,7 +810,7 @@ namespace Mirorel.KC501.Studio.Core
                     data = null,
                     Header = new KC501MessageHeader()
                     {
-                        ID = 0x06,
+                        ID = KC501Message.MSGID_QUERY_EXT_INFO,
                         MajorVersion = 0,
                         MinorVersion = 1,
                         Splited = false,
@@ -836,7 +836,7 @@ namespace Mirorel.KC501.Studio.Core
                     data = HelperRoutines.Int2ByteArray(new Random().Next()),
                     Header = new KC501MessageHeader()
                     {
-                        ID = 0x00,
+                        ID = KC501Message.MSGID_HANDSHAKE,
                         MajorVersion = 0,
                         MinorVersion = 1,
                         Splited = false,
@@ -921,7 +921,7 @@ namespace Mirorel.KC501.Studio.Core
                 {
                     BlockCount = 0,
                     BlockIndex = 0,
-                    ID = 0x1F,
+                    ID = KC501Message.MSGID_REPLY,
                     MajorVersion = 0x00,
                     MinorVersion = 0x01,
                     No = NextNo,
@@ -954,12 +954,12 @@ namespace Mirorel.KC501.Studio.Core
             ushort cmd = (ushort)HelperRoutines.ByteArray2Short(message.data, true);
             switch (cmd)
             {
-                case 10:
+                case KC501Message.RPC_INPUT_AUTO:
                     {
                         ProcessInputAuto(message);
                         break;
                     }
-                case 13:
+                case KC501Message.RPC_LOG_AUTO:
                     {
                         ProcessLogAuto(message);
                         break;
@@ -1060,7 +1060,7 @@ namespace Mirorel.KC501.Studio.Core
                 {
                     // Block 1 starts a fresh buffer, so blocks must arrive in order starting at
                     // index 1.
-                    byte[] buffer = new byte[message.Header.BlockCount * 512];
+                    byte[] buffer = new byte[message.Header.BlockCount * KC501MessageHeader.PACKAGE_MAX_SIZE];
                     // Available starts at 0 and grows with every block, so it counts the received
                     // data.
                     sb = new StateBuffer()
