@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using Mirorel.Enterprise;
+using Mirorel.KC501.Studio.Protocols;
 
 namespace Mirorel.KC501.Studio.Core
 {
@@ -35,11 +36,11 @@ namespace Mirorel.KC501.Studio.Core
             fws = (from item in fws orderby item descending select item).ToArray();
             // FPGA firmware (type 1) needs the FPGA id to choose a file, so none is returned
             // without extra info.
-            if (fwtype == 0x01 && extraInfo == null)
+            if (fwtype == KC501Message.OTA_FPGA && extraInfo == null)
             {
                 return null;
             }
-            if (fwtype == 0x01 && extraInfo != null)
+            if (fwtype == KC501Message.OTA_FPGA && extraInfo != null)
             {
                 List<string> mllist = new List<string>();
                 // The device id is read with the opposite byte-order flag to the file fields, so
@@ -80,7 +81,7 @@ namespace Mirorel.KC501.Studio.Core
         /// </summary>
         public static string[] FindFPGAFirmwares(byte model)
         {
-            var matchingnames = string.Format("{0}_{1}_*.bin", model, (byte)0x01);
+            var matchingnames = string.Format("{0}_{1}_*.bin", model, KC501Message.OTA_FPGA);
             var fws = Directory.GetFiles(rootdir, matchingnames, SearchOption.TopDirectoryOnly);
             if (fws.Length == 0)
             {

@@ -3,6 +3,7 @@ using System.IO;
 using Mirorel.KC501.Studio.Configs;
 using Mirorel.Enterprise;
 using System.Collections.Generic;
+using Mirorel.KC501.Studio.Protocols;
 
 namespace Mirorel.KC501.Studio.Core
 {
@@ -56,7 +57,7 @@ namespace Mirorel.KC501.Studio.Core
 
         private string newMainPath;
         private string newEncrytICPath;
-        private System.Collections.IEnumerator fpgaFwEmulator;
+        private System.Collections.IEnumerator fpgaFwEnumerator;
         private FPGAFirmwareVersion fpgaVersion;
 
 
@@ -133,13 +134,13 @@ namespace Mirorel.KC501.Studio.Core
 
         private void Context_OnCommand(object sender, CommandEventArgs args)
         {
-            if (args.CommandName == "devicepreconnected")
+            if (args.CommandName == AppContext.EVENT_DEVICE_PRECONNECTED)
             {
                 // The device info must be cached and available before the firmware checks below
                 // read its model and versions.
                 UpdateDeviceInfoCache(args.CommandData as DeviceInfo);
-                newMainPath = CheckNewFirmware(0);
-                newEncrytICPath = CheckNewFirmware(2);
+                newMainPath = CheckNewFirmware(KC501Message.OTA_MAIN);
+                newEncrytICPath = CheckNewFirmware(KC501Message.OTA_CRYPT);
                 HasNewMainFirmware = !string.IsNullOrEmpty(newMainPath);
                 HasNewEncrytICFirmware = !string.IsNullOrEmpty(newEncrytICPath);
                 fpgaVersion = CheckFPGAFirmware();
@@ -161,7 +162,7 @@ namespace Mirorel.KC501.Studio.Core
                         currentOTA = OTAType.None;
                         // Despite the indentation, this call is outside the else, so completion of
                         // the main stage is always reported.
-                        PostOTAStateChanged(new OTAState(Context.FetchDeviceProxy().Device.Model, 0,100, null));
+                        PostOTAStateChanged(new OTAState(Context.FetchDeviceProxy().Device.Model, KC501Message.OTA_MAIN,100, null));
                     
                     if (fpgaVersion != null) {
                         if(Context.IsDebugMode)                            
@@ -185,7 +186,7 @@ namespace Mirorel.KC501.Studio.Core
                     } else {
                         currentOTA = OTAType.None;
                     }
-                        PostOTAStateChanged(new OTAState(Context.FetchDeviceProxy().Device.Model, 1, 100, null));
+                        PostOTAStateChanged(new OTAState(Context.FetchDeviceProxy().Device.Model, KC501Message.OTA_FPGA, 100, null));
                     
                     if (HasNewEncrytICFirmware) {
                         if(Context.IsDebugMode)
@@ -201,7 +202,7 @@ namespace Mirorel.KC501.Studio.Core
                     if (Context.IsDebugMode)
                         Context.WriteDebugLog("encrypt ic ota success.");
                     Context.FetchDeviceProxy().OnDownloadProgressChanged -= OTAManager_OnDownloadProgressChanged;
-                        PostOTAStateChanged(new OTAState(Context.FetchDeviceProxy().Device.Model, 2,100,null));
+                        PostOTAStateChanged(new OTAState(Context.FetchDeviceProxy().Device.Model, KC501Message.OTA_CRYPT,100,null));
                 }
 
                 if(currentOTA == OTAType.None && Context.IsDebugMode)
@@ -270,7 +271,7 @@ namespace Mirorel.KC501.Studio.Core
                     byte[] data = System.IO.File.ReadAllBytes(path);
                     PostOTAStateChanged(new OTAState(Context.FetchDeviceProxy().Device.Model,fwtype,0.0,null));
                     // The FPGA download gets 180000 ms. The other firmware types get 10000 ms.
-                    Context.FetchDeviceProxy().Download(fwtype, data, (fwtype==1? 180000 : 10000),version);      
+                    Context.FetchDeviceProxy().Download(fwtype, data, (fwtype==KC501Message.OTA_FPGA? 180000 : 10000),version);      
                     data = null;                
                 }
                 catch {
@@ -284,17 +285,17 @@ namespace Mirorel.KC501.Studio.Core
             // CheckFPGAFirmware or by the retry branch.
             string fpgaPath = fpgaVersion.Enumerator.Current.ToString();
             if (string.IsNullOrEmpty(fpgaPath)) return;
-            DownloadWrap(fpgaPath,1, ParseVersion(fpgaPath));            
+            DownloadWrap(fpgaPath,KC501Message.OTA_FPGA, ParseVersion(fpgaPath));            
         }
 
         private void StartMainOTA() {
             if (string.IsNullOrEmpty(newMainPath)) return;
-            DownloadWrap(newMainPath,0, ParseVersion(newMainPath));
+            DownloadWrap(newMainPath,KC501Message.OTA_MAIN, ParseVersion(newMainPath));
         }
 
         private void StartEncryptICOTA() {
             if (string.IsNullOrEmpty(newEncrytICPath)) return;
-            DownloadWrap(newEncrytICPath,2, ParseVersion(newEncrytICPath));
+            DownloadWrap(newEncrytICPath,KC501Message.OTA_CRYPT, ParseVersion(newEncrytICPath));
         }
 
         /// <summary>
@@ -307,17 +308,17 @@ namespace Mirorel.KC501.Studio.Core
             if (string.IsNullOrEmpty(path))
                 return null;
             string version = ParseVersion(path);
-            if (fwtype == 0) {
+            if (fwtype == KC501Message.OTA_MAIN) {
                 
                 if (IsNewer(version, this.Context.FetchDeviceProxy().Device.FirmwareVersion)) {
                     return path;
                 }
                 
-            } else if (fwtype == 1) {                
+            } else if (fwtype == KC501Message.OTA_FPGA) {                
                 if (IsNewer(version, Context.FetchDeviceProxy().Device.FPGAVersion)) {
                     return path;
                 }                
-            } else if (fwtype == 2) {
+            } else if (fwtype == KC501Message.OTA_CRYPT) {
                 var extra = Context.FetchDeviceProxy().ExtraInformation;
                 if (extra != null && IsNewer(version, extra.EDogICFirewareVersion)) {
                     return path;
@@ -339,7 +340,7 @@ namespace Mirorel.KC501.Studio.Core
             try {
                 // The cache file is written to devcache/<model>/<DeviceID> next to the executable.
                 // Any I/O failure is ignored.
-                string deviceCachePath = Path.Combine($"{Localizer.GetExePath()}", @"devcache", device.Model.ToString());
+                string deviceCachePath = Path.Combine(Localizer.GetExePath(), @"devcache", device.Model.ToString());
                 if (!Directory.Exists(deviceCachePath))
                     Directory.CreateDirectory(deviceCachePath);
                 System.IO.File.WriteAllText(Path.Combine(deviceCachePath, device.DeviceID) ,HelperRoutines.SerializeToJSONEx(device, true, false));                
@@ -365,7 +366,7 @@ namespace Mirorel.KC501.Studio.Core
         private FPGAFirmwareVersion CheckFPGAFirmware()
         {
             FPGAFirmwareVersion v = new FPGAFirmwareVersion();
-            string path = FirmwareHelper.FindFirmware(this.Context.FetchDeviceProxy().Device.Model, 1, this.Context.FetchDeviceProxy().ExtraInformation);                      
+            string path = FirmwareHelper.FindFirmware(this.Context.FetchDeviceProxy().Device.Model, KC501Message.OTA_FPGA, this.Context.FetchDeviceProxy().ExtraInformation);                      
             if (string.IsNullOrEmpty(path)) {
                 // Only when ExtraInformation is null does it fall back to searching for several
                 // FPGA files for the model.
