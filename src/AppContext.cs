@@ -478,7 +478,7 @@ namespace Mirorel.KC501.Studio
                 return false;
             }
             int mode = proxy.QueryMode(3000);
-            if (mode == 0)
+            if (mode == KC501Message.MODE_BOOT)
             {
                 if (proxy.Jump(0, 3000))
                 {

@@ -17,7 +17,7 @@ namespace Mirorel.KC501.Studio.KeyForms
 
         private void frmKeyWizard_FormClosing(object sender, FormClosingEventArgs e)
         {
-            Context.RemoveContent("keywizard", false);
+            Context.RemoveContent(AppContext.ID_KEYWIZARD_WIN, false);
         }
 
         protected override void AfterCultureChanged()
