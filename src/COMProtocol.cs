@@ -106,13 +106,13 @@ namespace Mirorel.KC501.Studio
 
         private byte CalculateCRC(byte[] data,int offset, int size)
         {
-            byte crc1 = data[offset];
+            byte crc = data[offset];
             for (int i = offset + 1; i < size + offset; i++)
             {
-                crc1 = (byte)(crc1 ^ data[i]);
+                crc = (byte)(crc ^ data[i]);
             }
 
-            return crc1;
+            return crc;
         }
     }
 }

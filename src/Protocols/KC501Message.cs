@@ -48,7 +48,7 @@ namespace Mirorel.KC501.Studio.Protocols
             //
             // 解释的头
             //
-            data[pos] = (byte)0x80;
+            data[pos] = 0x80;
             pos += 1;
 
             //
@@ -141,7 +141,7 @@ namespace Mirorel.KC501.Studio.Protocols
             //
             // 分包标志和消息ID
             //
-            msg.Splited = ((data[pos] & 0x20) >> 5 == 1 ? true : false);
+            msg.Splited = ((data[pos] & 0x20) >> 5 == 1);
             msg.ID = (byte)(data[pos] & 0x1F);
             pos += 1;
 
@@ -394,7 +394,7 @@ namespace Mirorel.KC501.Studio.Protocols
             // 大于解释过后整个包在整体数据中的尺寸，
             // 说明还至少有一个包内容没有解释 
             // 则true表示继续解释，利用FormatArgs 集合管理 
-            args.Continue = args.Available > parseIndex - args.Offset   ? true : false;   
+            args.Continue = args.Available > parseIndex - args.Offset;   
             
             args.NextPackageOffset = parseIndex;
             
