@@ -38,7 +38,7 @@ namespace Mirorel.KC501.Studio.Script
             header.comp_time = HELPER.ByteArray2Int64(data, pos, false);
             pos += 8;
 
-            header.code_start = (uint)HELPER.ByteArray2UInt(data, pos, false);
+            header.code_start = HELPER.ByteArray2UInt(data, pos, false);
             pos += 4;
 
             header.cfg_off = (ushort)HELPER.ByteArray2Short(data, pos, false);
@@ -72,7 +72,7 @@ namespace Mirorel.KC501.Studio.Script
             int pos = offset;
             function.name = Encoding.ASCII.GetString(data, pos, 31).TrimEnd('\0', '?'); pos += 31;
             function.type = data[pos]; pos += 1;
-            function.start_line = (uint)HELPER.ByteArray2UInt(data, pos, false);
+            function.start_line = HELPER.ByteArray2UInt(data, pos, false);
             pos += 4;
 
             return function;
@@ -118,22 +118,22 @@ namespace Mirorel.KC501.Studio.Script
             ConfigInfo config = new ConfigInfo();
 
             int pos = offset;
-            config.allpins = (uint)HELPER.ByteArray2UInt(data, pos, false); pos += 4;
-            config.power = (uint)HELPER.ByteArray2UInt(data, pos, false); pos += 4;
-            config.sock = (uint)HELPER.ByteArray2UInt(data, pos, false); pos += 4;
-            config.delay = (uint)HELPER.ByteArray2UInt(data, pos, false); pos += 4;
+            config.allpins = HELPER.ByteArray2UInt(data, pos, false); pos += 4;
+            config.power = HELPER.ByteArray2UInt(data, pos, false); pos += 4;
+            config.sock = HELPER.ByteArray2UInt(data, pos, false); pos += 4;
+            config.delay = HELPER.ByteArray2UInt(data, pos, false); pos += 4;
             config.option = new byte[8];
             Array.Copy(data, pos, config.option, 0, 8);
             pos += 8;
 
-            config.freq = (uint)HELPER.ByteArray2UInt(data, pos, false); pos += 4;
-            config.baud = (uint)HELPER.ByteArray2UInt(data, pos, false); pos += 4;
+            config.freq = HELPER.ByteArray2UInt(data, pos, false); pos += 4;
+            config.baud = HELPER.ByteArray2UInt(data, pos, false); pos += 4;
 
-            config.mode = (uint)HELPER.ByteArray2UInt(data, pos, false); pos += 4;
-            config.vcc = (uint)HELPER.ByteArray2UInt(data, pos, false); pos += 4;
+            config.mode = HELPER.ByteArray2UInt(data, pos, false); pos += 4;
+            config.vcc = HELPER.ByteArray2UInt(data, pos, false); pos += 4;
 
-            config.count = (uint)HELPER.ByteArray2UInt(data, pos, false); pos += 4;
-            config.addr = (uint)HELPER.ByteArray2UInt(data, pos, false); pos += 4;
+            config.count = HELPER.ByteArray2UInt(data, pos, false); pos += 4;
+            config.addr = HELPER.ByteArray2UInt(data, pos, false); pos += 4;
 
             config.bread = (ushort)HELPER.ByteArray2Short(data, pos, false); pos += 2;
             config.bwrite = (ushort)HELPER.ByteArray2Short(data, pos, false); pos += 2;
@@ -145,7 +145,7 @@ namespace Mirorel.KC501.Studio.Script
             config.rev = new uint[2];
             for (int i = 0; i < config.rev.Length; ++i)
             {
-                config.rev[i] = (uint)HELPER.ByteArray2UInt(data, pos, false);
+                config.rev[i] = HELPER.ByteArray2UInt(data, pos, false);
                 pos += 4;
             }
 
@@ -271,7 +271,7 @@ namespace Mirorel.KC501.Studio.Script
                 if (funcBuf == null || funcBuf.Length < 2)
                     return;
 
-                int count = (int)HELPER.ByteArray2Short(funcBuf, 0, false);
+                int count = HELPER.ByteArray2Short(funcBuf, 0, false);
                 if (count < 0 || count > (funcBuf.Length - 2) / FunctionInfo.SIZE)
                     return;
                 this.Functions = new FunctionInfo[count];
