@@ -24,9 +24,9 @@ namespace Mirorel.KC501.Studio.Configs
         /// </summary>
         /// <param name="path">编码格式要求使用 UTF8</param>
         /// <returns>返回图片配置对象</returns>
-        public static ImageConfig[ ] LoadImageConfigFromFile (string path ){
+        public static ImageConfig[] LoadImageConfigFromFile(string path) {
             // The file is read as UTF-8; IO errors from File.ReadAllText propagate to the caller.
-            return LoadImageConfigFromString (System.IO.File .ReadAllText (path ,Encoding .UTF8 ));
+            return LoadImageConfigFromString(System.IO.File.ReadAllText(path, Encoding.UTF8));
         }
 
         /// <summary>
@@ -34,9 +34,9 @@ namespace Mirorel.KC501.Studio.Configs
         /// </summary>
         /// <param name="config">用于加载的配置数据</param>
         /// <returns>返回加载后的配置</returns>
-        public static ImageConfig[ ] LoadImageConfigFromString (string config ){
+        public static ImageConfig[] LoadImageConfigFromString(string config) {
             // The JSON text must be a top-level array of image configurations.
-            return HelperRoutines .DeserializeFromJSONEx <ImageConfig []>(config );
+            return HelperRoutines.DeserializeFromJSONEx<ImageConfig[]>(config);
         }
 
         /// <summary>
@@ -49,16 +49,16 @@ namespace Mirorel.KC501.Studio.Configs
         {
             // Null or empty inputs return null, the same result as finding no match.
             if (node == null || source == null || source.Length == 0) {
-                return null ;
+                return null;
             }
 
-            var p = node ;
-            while (p !=null ){
+            var p = node;
+            while (p != null) {
                 // Image sets are keyed by node id, not by the model property; the nearest ancestor
                 // with an entry wins, and among duplicate models the first in the array is used.
-                var nr =source.Where (item =>item.model ==p .id ).FirstOrDefault ();
-                if(nr !=null ){
-                    return nr ;
+                var nr = source.Where(item => item.model == p.id).FirstOrDefault();
+                if (nr != null) {
+                    return nr;
                 }
                 // The search climbs toward the root, so a child with no image set inherits its
                 // ancestor's.

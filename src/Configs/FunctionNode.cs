@@ -150,12 +150,12 @@ namespace Mirorel.KC501.Studio.Configs
             dIdx = strCap.IndexOf('x');
             if (dIdx > -1)
             {
-                return TryParseCapacity1(strCap);
+                return TryParseCapacityWithWidth(strCap);
             }
             dIdx = strCap.IndexOf('(');
             if (dIdx > -1)
             {
-                return TryParseCapacity2(strCap);
+                return TryParseCapacityWithVoltage(strCap);
             }
             return TryParseCapacityBase(strCap);
         }
@@ -164,30 +164,30 @@ namespace Mirorel.KC501.Studio.Configs
         /// "4M" gives 4194304; anything that is not an integer gives 0. The multiply is unchecked,
         /// so a large M value such as "4096M" wraps.
         /// </summary>
-        private int TryParseCapacityBase (string capExpr ){
-            var nout =0 ;
-            if(capExpr.EndsWith ("K" )||capExpr.EndsWith ("k" )){
+        private int TryParseCapacityBase(string capExpr) {
+            var nout = 0;
+            if (capExpr.EndsWith("K") || capExpr.EndsWith("k")) {
                 // When TryParse fails it sets nout to 0, so the method still returns 0 on bad
                 // input.
-                if(int.TryParse (capExpr.Substring (0 ,capExpr.Length -1 ),out nout )){
-                    nout *=1024 ;
+                if (int.TryParse(capExpr.Substring(0, capExpr.Length - 1), out nout)) {
+                    nout *= 1024;
                 }
             }
-            else if(capExpr.EndsWith ("M" )||capExpr.EndsWith ("m" )){
-                if(int.TryParse (capExpr.Substring (0 ,capExpr.Length -1 ),out nout )){
-                    nout *=1024 *1024 ;
+            else if (capExpr.EndsWith("M") || capExpr.EndsWith("m")) {
+                if (int.TryParse(capExpr.Substring(0, capExpr.Length - 1), out nout)) {
+                    nout *= 1024 * 1024;
                 }
             }
             else {
-                int.TryParse (capExpr ,out nout );
+                int.TryParse(capExpr, out nout);
             }
-            return nout ;
+            return nout;
         }
 
         /// <summary>
         /// 尝试处理 8Kx8 格式的尺寸
         /// </summary>
-        private int TryParseCapacity1(string cap)
+        private int TryParseCapacityWithWidth(string cap)
         {
             // A leading 'x' (index 0) leaves nothing before it to parse, so it is treated as
             // unparseable.
@@ -199,13 +199,13 @@ namespace Mirorel.KC501.Studio.Configs
             // Only the part before the first 'x' is the capacity, and the word width after it is
             // dropped: "8Kx8" gives "8K", which is 8192.
             var capExpr = cap.Substring(0, index);
-            return TryParseCapacityBase (capExpr);
+            return TryParseCapacityBase(capExpr);
         }
 
         /// <summary>
         /// 尝试处理 512(2.5-5.5V)x8 格式的尺寸
         /// </summary>
-        private int TryParseCapacity2(string cap)
+        private int TryParseCapacityWithVoltage(string cap)
         {
             // A leading '(' leaves no count before it, so the result is 0.
             if (string.IsNullOrEmpty(cap) || cap.IndexOf('(') <= 0)
@@ -215,7 +215,7 @@ namespace Mirorel.KC501.Studio.Configs
             var index = cap.IndexOf('(');
             // The bracketed voltage range is dropped: "512(2.5-5.5V)" gives "512", which is 512.
             var capExpr = cap.Substring(0, index);
-            return TryParseCapacityBase (capExpr);
+            return TryParseCapacityBase(capExpr);
         }
 
         /// <summary>
