@@ -459,10 +459,8 @@ namespace Mirorel.KC501.Studio.Core
                     }, RequestState.RPC, timeout) as StateBuffer;
                     if (result != null)
                     {
-                        {
-                            PostDownloadProgressChanged(new SendProgressChangedEventArgs(
-                                SendSource.Download, 1.0, result.Buffer[result.Index] == 0));
-                        }
+                        PostDownloadProgressChanged(new SendProgressChangedEventArgs(
+                            SendSource.Download, 1.0, result.Buffer[result.Index] == 0));
                     }
                     return;
                 }
@@ -508,24 +506,20 @@ namespace Mirorel.KC501.Studio.Core
                     }, RequestState.RPC, timeout) as StateBuffer;
                     if (result != null)
                     {
-                        {
-                            // Progress is a fraction from 0 to 1, as on the single-frame path.
-                            var persent = ((double)(i * conteach + curcount)) / ((double)data.Length);
-                            var isOK = result.Buffer[result.Index] == 0;
-                            PostDownloadProgressChanged(new SendProgressChangedEventArgs(
-                                SendSource.Download, persent, isOK));
-                        }
+                        // Progress is a fraction from 0 to 1, as on the single-frame path.
+                        var progress = ((double)(i * conteach + curcount)) / ((double)data.Length);
+                        var isOK = result.Buffer[result.Index] == 0;
+                        PostDownloadProgressChanged(new SendProgressChangedEventArgs(
+                            SendSource.Download, progress, isOK));
                     }
                     else
                     {
-                        {
-                            var persent = ((double)(i * conteach)) / ((double)data.Length);
-                            PostDownloadProgressChanged(new SendProgressChangedEventArgs(
-                                SendSource.Download, persent, false));
-                            // Stops on the first unanswered block and returns null; blocks the
-                            // device rejected with a non-zero status do not stop the loop.
-                            break;
-                        }
+                        var progress = ((double)(i * conteach)) / ((double)data.Length);
+                        PostDownloadProgressChanged(new SendProgressChangedEventArgs(
+                            SendSource.Download, progress, false));
+                        // Stops on the first unanswered block and returns null; blocks the
+                        // device rejected with a non-zero status do not stop the loop.
+                        break;
                     }
                 }
 

@@ -32,13 +32,13 @@ namespace Mirorel.KC501.Studio.Core
                     switch (format)
                     {
                         case "d":
-                            Text = Text.Substring(0, indexOfFormat) + "{" + indexOfParams + "}" + Text.Substring(indexOfFormat + 2); ;
+                            Text = Text.Substring(0, indexOfFormat) + "{" + indexOfParams + "}" + Text.Substring(indexOfFormat + 2);
                             startIndex = Text.IndexOf("%", indexOfFormat + 2);
                             break;
                         case "0":
                             if (Text.Substring(indexOfFormat+1).StartsWith("02X", StringComparison.Ordinal))
                             {
-                                Text = Text.Substring(0, indexOfFormat) + "{" + indexOfParams + "}" +Text.Substring(indexOfFormat + 4); ;
+                                Text = Text.Substring(0, indexOfFormat) + "{" + indexOfParams + "}" +Text.Substring(indexOfFormat + 4);
                                 // The search goes on after the placeholder, so a skipped '%' before it
                                 // is not counted again.
                                 startIndex = Text.IndexOf("%", indexOfFormat + 2);
